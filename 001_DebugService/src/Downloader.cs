@@ -1,0 +1,28 @@
+using System.Collections.Generic;
+
+namespace DebugService
+{
+    public class Downloader
+    {
+        public UsbCommand CmdDownload { get; set; }
+        public List<UsbDataCommand> DataCmdList { get; set; }
+        public string Caption { get; set; }
+        public Downloader()
+        {
+
+        }
+        /// <summary>
+        /// Shows the download dialog modally, so the caller blocks until it closes. Returns the
+        /// dialog's DownSuccess.
+        /// </summary>
+        public bool DownLoad()
+        {
+            FromDownLoadCode fromDownLad = new FromDownLoadCode();
+            fromDownLad.Text = Caption;
+            fromDownLad.CmdDownload = CmdDownload;
+            fromDownLad.DataCmdList = DataCmdList;
+            fromDownLad.ShowDialog();
+            return fromDownLad.DownSuccess;
+        }
+    }
+}
