@@ -235,6 +235,7 @@ namespace DebugService
             {
                 throw new Exception("DebugerDisassembly ramReader is null");
             }
+            InitRamReader("DisassemblyDebuger");
 
             if (CallInsts == null)
             {
@@ -246,6 +247,18 @@ namespace DebugService
                 throw new Exception("RetInsts is null");
             }
 
+        }
+
+        /// <summary>
+        /// Wires the reader handed in by the caller, as DebugerAsm wires the one it creates.
+        /// </summary>
+        protected internal void InitRamReader(string name)
+        {
+            ramReader.OnUpdateValue += RamReader_OnUpdateValue;
+            ramReader.CmdAckNG = CmdAckNG;
+            ramReader.CmdAckOK = CmdAckOK;
+            ramReader.ReadDataCommandList = ReadDataCommandList;
+            ramReader.Name = name;
         }
 
         protected internal virtual void RamReader_OnUpdateValue(object sender, EventArgs e)
@@ -260,7 +273,7 @@ namespace DebugService
             if (ramReader != null)
             {
                 ramReader.RamReaderExit();
-                // Unsubscribing here pairs with a subscription made outside this class; without it
+                // Unsubscribing here pairs with the subscription made in InitRamReader; without it
                 // a later session would receive the same event twice.
                 ramReader.OnUpdateValue -= RamReader_OnUpdateValue;
             }
@@ -695,7 +708,7 @@ namespace DebugService
     /// <summary>
     /// DebugServe for Disassembly
     /// </summary>
-    public class DebugerDisassemblySn8c : DebugerDisassembly
+    public class DebugerDisassemblySn8c : DebugerDisassembly, IDebuger
     {
         /// <summary>
         /// 返回调试器名字
@@ -770,10 +783,9 @@ namespace DebugService
                     AsmLineItem lines = new AsmLineItem();
                     lines.FilePath = null;
                     lines.LineNum = item.LineNum;
-                    // The machine code is taken from MachCodes by list position i, not by address,
-                    // so MachCodes must have at least as many entries as the list file has
-                    // entries.
-                    lines.CodeList.Add(new Tuple<UInt32, UInt32>(item.Addr, MachCodes[i]));
+                    // The machine code is taken from MachCodes at the row's address, so MachCodes
+                    // must cover every address the list file names.
+                    lines.CodeList.Add(new Tuple<UInt32, UInt32>(item.Addr, MachCodes[item.Addr]));
                     LineMap.Add((uint)item.LineNum, lines);
                 }
                 else
@@ -782,7 +794,7 @@ namespace DebugService
                     lines.FilePath = null;
                     lines.LineNum = item.LineNum;
                     lines.CodeList.Clear();
-                    lines.CodeList.Add(new Tuple<UInt32, UInt32>(item.Addr, MachCodes[i]));
+                    lines.CodeList.Add(new Tuple<UInt32, UInt32>(item.Addr, MachCodes[item.Addr]));
 
                 }
 
@@ -793,6 +805,7 @@ namespace DebugService
             {
                 throw new Exception("DebugerDisassemblySn8c ramReader is null");
             }
+            InitRamReader("DisassemblySn8cDebuger");
 
         }
 

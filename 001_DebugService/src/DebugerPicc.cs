@@ -349,6 +349,7 @@ namespace DebugService
                         CmdRunToAddr.SendForAck();
                         WaitStop();
                         CmdStep.SendForAck();
+                        CurrentPC = GetPC();
                     }
                 }
                 else

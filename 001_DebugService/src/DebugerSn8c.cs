@@ -1,7 +1,7 @@
 using System.Windows.Forms;
 namespace DebugService
 {
-    public class DebugerSn8c : DebugerAsm
+    public class DebugerSn8c : DebugerAsm, IDebuger
     {
         public string Name { get { return "DebugerSn8c"; } }
 

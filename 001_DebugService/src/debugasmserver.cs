@@ -238,7 +238,7 @@ namespace DebugService
             string line = null;
             // 34:  000001 1E04								  mov       A,__printf_argc
             //  65:  00003C 0B66           lda       __s8750_uart_busy
-            string pattern = @"^\s+([0-9a-fA-F]+):\s+([0-9a-fA-F]+)\s+.+";
+            string pattern = @"^\s+\d+:\s+([0-9a-fA-F]+)\s+([0-9a-fA-F]+)\s+.+";
 
             // Counts every line after the marker, matched or not, so LineNum is the line's
             // position within the disassembly section starting at 1, not a source line number.

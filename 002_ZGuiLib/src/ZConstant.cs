@@ -28,6 +28,7 @@ namespace ZGuiLib
         DTByte,
         DTWord,
         DTDowrd,
+        DTString,
     };
 
     public enum FormatMode
