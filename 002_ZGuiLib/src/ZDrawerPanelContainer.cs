@@ -38,54 +38,59 @@ namespace ZGuiLib
         {
             this.Controls.Clear();
 
+            int width;
+            int height;
+            DockStyle dock;
+            // Space left after the splitters is split evenly. For example, a height of 300
+            // with 3 panels gives (300 - 12) / 3 = 96 per panel.
             if (Horizontal == true)
             {
-
+                width = ClientRectangle.Width - SPLITTER_WIDTH * (_panels.Count - 1);
+                width = _panels.Count > 0 ? width / _panels.Count : 0;
+                height = ClientRectangle.Height;
+                dock = DockStyle.Left;
             }
             else
             {
-                int width;
-                int height;
-                // Space left after the splitters is split evenly. For example, a height of 300
-                // with 3 panels gives (300 - 12) / 3 = 96 per panel.
                 width = ClientRectangle.Height - SPLITTER_WIDTH * (_panels.Count - 1);
                 height = _panels.Count > 0 ? width / _panels.Count : 0;
                 width = ClientRectangle.Width;
+                dock = DockStyle.Top;
+            }
 
-                int i = 0;
-                List<Control> childs = new List<Control>();
-                // Every panel except the last docks Top with a splitter after it. The last panel
-                // docks Fill and takes the remainder.
-                for (i = 0; i < _panels.Count -1; ++i)
-                {
-                    _panels[i].Dock = DockStyle.Top;
-                    _panels[i].Size = new Size(width, height);
-                    RichTextBox rtb = new RichTextBox();
-                    rtb.Text = "_panels " + i;
-                    _panels[i].ContentCtrl.Controls.Add(rtb);
+            int i = 0;
+            List<Control> childs = new List<Control>();
+            // Every panel except the last docks Top (Left when horizontal) with a splitter after
+            // it. The last panel docks Fill and takes the remainder.
+            for (i = 0; i < _panels.Count -1; ++i)
+            {
+                _panels[i].Dock = dock;
+                _panels[i].Size = new Size(width, height);
+                RichTextBox rtb = new RichTextBox();
+                rtb.Text = "_panels " + i;
+                _panels[i].ContentCtrl.Controls.Add(rtb);
 
-                    ZSplitterCtrl splitter = new ZSplitterCtrl();
-                    splitter.Size = new Size(SPLITTER_WIDTH, 0);
-                    splitter.Dock = DockStyle.Top;
+                ZSplitterCtrl splitter = new ZSplitterCtrl();
+                splitter.Size = new Size(SPLITTER_WIDTH, 0);
+                splitter.Dock = dock;
 
-                    childs.Add(_panels[i]);
-                    childs.Add(splitter);
-                }
-                if (_panels.Count > 0)
-                {
-                    _panels[i].Dock = DockStyle.Fill;
-                    _panels[i].Size = new Size(width, height);
-                    RichTextBox rtb = new RichTextBox();
-                    rtb.Text = "_panels " + i;
-                    _panels[i].ContentCtrl.Controls.Add(rtb);
-                    childs.Add(_panels[i]);
-                }
-                // Controls are added in reverse, because WinForms docks from the last child added.
-                // This keeps the list order from top to bottom.
-                for (i = childs.Count - 1; i >= 0; --i)
-                {
-                    this.Controls.Add(childs[i]);
-                }
+                childs.Add(_panels[i]);
+                childs.Add(splitter);
+            }
+            if (_panels.Count > 0)
+            {
+                _panels[i].Dock = DockStyle.Fill;
+                _panels[i].Size = new Size(width, height);
+                RichTextBox rtb = new RichTextBox();
+                rtb.Text = "_panels " + i;
+                _panels[i].ContentCtrl.Controls.Add(rtb);
+                childs.Add(_panels[i]);
+            }
+            // Controls are added in reverse, because WinForms docks from the last child added.
+            // This keeps the list order from top to bottom.
+            for (i = childs.Count - 1; i >= 0; --i)
+            {
+                this.Controls.Add(childs[i]);
             }
         }
     }

@@ -60,22 +60,22 @@ namespace ZGuiLib
 
         private void _tabButtonLast_MouseClick(object sender, MouseEventArgs e)
         {
-            Console.WriteLine("tabButtonLast");
+            SwitchToTabpage(Math.Max(TabPages.Count - 1, 0));
         }
 
         private void _tabButtonNext_MouseClick(object sender, MouseEventArgs e)
         {
-            Console.WriteLine("tabButtonNext");
+            SwitchToTabpage(Math.Min(SelectedIndex + 1, Math.Max(TabPages.Count - 1, 0)));
         }
 
         private void _tabButtonPrev_MouseClick(object sender, MouseEventArgs e)
         {
-            Console.WriteLine("tabButtonPrev");
+            SwitchToTabpage(Math.Max(SelectedIndex - 1, 0));
         }
 
         private void _tabButtonFirst_MouseClick(object sender, MouseEventArgs e)
         {
-            Console.WriteLine("tabButtonFirst");
+            SwitchToTabpage(0);
         }
         
         List<ZFlatTabViewPage> _tabPages = new List<ZFlatTabViewPage>();

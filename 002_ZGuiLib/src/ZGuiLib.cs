@@ -309,30 +309,6 @@ namespace ZGuiLib
             TextAreaVisible = true;
             Dock = DockStyle.Fill;
 
-            // A fixed-pitch font is needed because every column position is computed from the
-            // width of one measured 'M'.
-            Font = new System.Drawing.Font("Courier New", 12, FontStyle.Regular);
-            _charSize = GetCharSize('M');
-            LineHeight = _charSize.Height;
-
-            _vScrollBar.Parent = this;
-            _vScrollBar.Visible = true;
-            _vScrollBar.Minimum = 0;
-            _vScrollBar.Maximum = (int)(10 * LineHeight);
-            _vScrollBar.SmallChange = (int)LineHeight;
-            _vScrollBar.LargeChange = (int)LineHeight * 10;
-            _vScrollBar.ValueChanged += new EventHandler(_vScrollBar_ValueChanged);
-            _vScrollBar.Dock = DockStyle.Right;
-
-            _hScrollBar.Parent = this;
-            _hScrollBar.Visible = true;
-            _hScrollBar.Minimum = 0;
-            _hScrollBar.Maximum = (int)(10 * LineHeight);
-            _hScrollBar.SmallChange = (int)_charSize.Width;
-            _hScrollBar.LargeChange = (int)_charSize.Width * 10;
-            _hScrollBar.ValueChanged += new EventHandler(this._hScrollBar_ValueChanged);
-            _hScrollBar.Dock = DockStyle.Bottom;
-
             txtEdit = new TextBox();
             txtEdit.Parent = this;
             txtEdit.BorderStyle = BorderStyle.None;
@@ -362,6 +338,31 @@ namespace ZGuiLib
             {
                 this.DataMask[i] = 0;
             }
+
+            // A fixed-pitch font is needed because every column position is computed from the
+            // width of one measured 'M'. Measuring creates the handle, which raises OnSizeChanged
+            // under Mono, so this comes last, once the edit box and the data exist.
+            Font = new System.Drawing.Font("Courier New", 12, FontStyle.Regular);
+            _charSize = GetCharSize('M');
+            LineHeight = _charSize.Height;
+
+            _vScrollBar.Parent = this;
+            _vScrollBar.Visible = true;
+            _vScrollBar.Minimum = 0;
+            _vScrollBar.Maximum = (int)(10 * LineHeight);
+            _vScrollBar.SmallChange = (int)LineHeight;
+            _vScrollBar.LargeChange = (int)LineHeight * 10;
+            _vScrollBar.ValueChanged += new EventHandler(_vScrollBar_ValueChanged);
+            _vScrollBar.Dock = DockStyle.Right;
+
+            _hScrollBar.Parent = this;
+            _hScrollBar.Visible = true;
+            _hScrollBar.Minimum = 0;
+            _hScrollBar.Maximum = (int)(10 * LineHeight);
+            _hScrollBar.SmallChange = (int)_charSize.Width;
+            _hScrollBar.LargeChange = (int)_charSize.Width * 10;
+            _hScrollBar.ValueChanged += new EventHandler(this._hScrollBar_ValueChanged);
+            _hScrollBar.Dock = DockStyle.Bottom;
         }
 
         private void TxtEdit_KeyPress(object sender, KeyPressEventArgs e)

@@ -1,0 +1,270 @@
+using System;
+using System.Collections.Generic;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using Xunit;
+using ZGuiLib;
+
+namespace Tests
+{
+    /// <summary>
+    /// The controls in a shown window, driven through their public surface and their own input
+    /// handlers.
+    /// </summary>
+    public class ZGuiLibTests : IDisposable
+    {
+        readonly Form form = new Form { ClientSize = new Size(640, 480) };
+        readonly List<Exception> errors = new List<Exception>();
+        readonly List<EventArgsValueChanged> changes = new List<EventArgsValueChanged>();
+
+        public ZGuiLibTests()
+        {
+            Application.ThreadException += OnThreadException;
+        }
+
+        public void Dispose()
+        {
+            Application.ThreadException -= OnThreadException;
+            form.Dispose();
+        }
+
+        void OnThreadException(object sender, ThreadExceptionEventArgs e)
+        {
+            errors.Add(e.Exception);
+        }
+
+        void OnValueChanged(object sender, EventArgsValueChanged e)
+        {
+            changes.Add(e);
+        }
+
+        T Show<T>(T control, int width, int height) where T : Control
+        {
+            control.Dock = DockStyle.None;
+            control.Size = new Size(width, height);
+            form.Controls.Add(control);
+            form.Show();
+            form.Refresh();
+            Application.DoEvents();
+            return control;
+        }
+
+        /// <summary>
+        /// Calls the control's own protected handler, as a mouse event would.
+        /// </summary>
+        static void Mouse(Control c, string handler, Point p)
+        {
+            c.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0) });
+        }
+
+        static Point Center(Rectangle rc)
+        {
+            return new Point(rc.Left + rc.Width / 2, rc.Top + rc.Height / 2);
+        }
+
+        /// <summary>
+        /// Double-clicks p; when the edit box opens, types text and leaves it, which commits.
+        /// Returns whether the edit box opened.
+        /// </summary>
+        static bool Edit(Control c, Point p, string text)
+        {
+            Mouse(c, "OnMouseDown", p);
+            Mouse(c, "OnMouseDoubleClick", p);
+            TextBox edit = c.Controls.OfType<TextBox>().Single(t => t.BackColor == Color.Yellow);
+            if (!edit.Visible)
+            {
+                return false;
+            }
+            edit.Text = text;
+            edit.Hide();
+            return true;
+        }
+
+        [Fact]
+        public void HexDataViewLaysOutItsDataAndCommitsAnEdit()
+        {
+            ZHexDataView hex = new ZHexDataView();
+            Application.DoEvents();
+            Assert.Empty(errors);
+            hex.Data = new uint[40];
+            hex.OldData = new uint[40];
+            hex.DataMask = Enumerable.Repeat(1u, 40).ToArray();
+            hex.DataMask[18] = 0;
+            hex.OnValueChanged += OnValueChanged;
+            Show(hex, 600, 200);
+            Assert.Equal(3, hex.LineCount);
+            Assert.Equal(Tuple.Create(0, 40), hex.GetVisableAddr());
+
+            // Line 1, cells 1 and 2: each cell is three characters wide after a six-character address.
+            SizeF ch = hex.CharSize;
+            Func<int, Point> cell = col => new Point(2 + (int)(ch.Width * (6 + 3 * col + 1)), 2 + (int)(hex.LineHeight * 1.5));
+            Assert.True(Edit(hex, cell(1), "A5"));
+            Assert.Equal(new[] { "17 A5 1" }, changes.Select(e => e.Addr + " " + e.Value.ToString("X") + " " + e.Size));
+            Assert.Equal(0xA5u, hex.Data[17]);
+            Assert.False(Edit(hex, cell(2), "11"));
+            Assert.Single(changes);
+        }
+
+        [Fact]
+        public void DataViewCommitsAnEditAtRowTimesColumn()
+        {
+            Z3DDataView view = new Z3DDataView();
+            view.Data = Enumerable.Range(0, 20).Select(i => (uint)i).ToArray();
+            view.MaskData[11] = 0;
+            view.OnValueChanged += OnValueChanged;
+            Show(view, 500, 200);
+            Func<int, int, Point> cell = (row, col) => new Point(view.AddrAreaWidth + col * view.HeaderWidth + 5, view.HeaderHeight + row * view.CellHeight + 5);
+            Assert.True(Edit(view, cell(1, 2), "3C"));
+            Assert.Equal(new[] { "10 3C" }, changes.Select(e => e.Addr + " " + e.Value.ToString("X")));
+            Assert.Equal(0x3Cu, view.Data[10]);
+            Assert.False(Edit(view, cell(1, 3), "11"));
+        }
+
+        [Fact]
+        public void ListTreeViewExpandsCollapsesAndEditsValues()
+        {
+            ZListTreeViewEx ex = new ZListTreeViewEx();
+            ZListTreeView list = ex.TreeListView;
+            list.Columns.Add("Name", 150);
+            list.Columns.Add("Address", 100);
+            list.Columns.Add("Value", 100);
+            ZListTreeViewItem parent = new ZListTreeViewItem { Text = "flags" };
+            parent.SubItems.Add("0020H");
+            parent.SubItems.Add("00H");
+            foreach (string bit in new[] { "carry", "zero" })
+            {
+                ZListTreeViewItem child = new ZListTreeViewItem { Text = bit, Level = 1, Size = 1 };
+                child.SubItems.Add("0021H");
+                child.SubItems.Add("01H");
+                parent.AddItem(child);
+            }
+            list.AddItem(parent);
+            list.OnValueChanged += OnValueChanged;
+            ListViewItem.ListViewSubItem clicked = null;
+            list.OnListTreeViewDoubleClick += (s, e) => clicked = e.SubItem;
+            Show(ex, 420, 200);
+
+            Mouse(list, "OnMouseClick", Center(parent.PlusBounds));
+            Assert.Equal(new[] { "flags", "carry", "zero" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+            Assert.True(Edit(list, Center(list.Items[2].SubItems[2].Bounds), "7F"));
+            Assert.Equal(new[] { "33 127" }, changes.Select(e => e.Addr + " " + e.Value));
+            Assert.Equal("7FH", list.Items[2].SubItems[2].Text);
+            Assert.False(Edit(list, Center(list.Items[1].SubItems[1].Bounds), "0"));
+            Assert.Equal("0021H", clicked.Text);
+            Mouse(list, "OnMouseClick", Center(parent.PlusBounds));
+            Assert.Equal(new[] { "flags" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+        }
+
+        [Fact]
+        public void HeaderTreeViewLaysOutColumnsAndEditsTheKeyCell()
+        {
+            ZHeaderTreeView view = new ZHeaderTreeView();
+            foreach (int width in new[] { 120, 80, 60 })
+            {
+                view.Header.Columns.Add(new ZHeaderCell { Width = width, Text = "C" + width });
+            }
+            ZTreeNodeEx node = new ZTreeNodeEx { Text = "count", Addr = 0x20 };
+            foreach (string text in new[] { "count", "0020", "05" })
+            {
+                node.Cells.Add(new ZTreeNodeCell { Text = text, OldText = text });
+            }
+            node.KeyCell = node.Cells[2];
+            view.TreeView.Nodes.Add(node);
+            view.TreeView.OnValueChanged += OnValueChanged;
+            Show(view, 420, 200);
+            // 420 less 16 for the scroll bar and 4 for the border; the last column takes the rest.
+            Assert.Equal(new[] { 0, 120, 200 }, view.Header.Columns.Select(c => c.ClientRect.Left));
+            Assert.Equal(200, view.Header.Columns[2].ClientRect.Width);
+
+            view.TreeView.SelectedNode = node;
+            Assert.True(Edit(view.TreeView, Center(node.KeyCell.Bounds), "2A"));
+            Assert.Equal(new[] { "32 42" }, changes.Select(e => e.Addr + " " + e.Value));
+            Assert.Equal("2A", node.KeyCell.Text);
+        }
+
+        [Fact]
+        public void TabCtrlSelectsTheClickedPage()
+        {
+            Z3DTabCtrl tabs = new Z3DTabCtrl();
+            Z3DTabPage[] pages = { new Z3DTabPage("One"), new Z3DTabPage("Two") };
+            foreach (Z3DTabPage page in pages)
+            {
+                tabs.AddPage(page);
+            }
+            Show(tabs, 300, 150);
+            Assert.True(pages[1].TabButtonBounds.Left > pages[0].TabButtonBounds.Right);
+            Mouse(tabs, "OnMouseClick", Center(pages[1].TabButtonBounds));
+            Assert.Equal(1, tabs.SelectedIndex);
+            Assert.Equal(new[] { false, true }, pages.Select(p => p.Content.Visible));
+        }
+
+        [Fact]
+        public void FlatTabViewSelectsPagesByTabNameAndButtons()
+        {
+            ZFlatTabView view = new ZFlatTabView();
+            view.AddPage("A");
+            view.AddPage("B");
+            view.AddPage("C");
+            Form page = new Form { Name = "F" };
+            view.AddPage(page);
+            Show(view, 500, 150);
+            view.ShowPage("C");
+            Assert.Equal(2, view.SelectedIndex);
+            view.Refresh();
+            Mouse(view, "OnMouseDown", Center(view.TabPages[1].HeaderBounds));
+            Assert.Equal(1, view.SelectedIndex);
+            view.ShowPage(page);
+            Assert.Equal(3, view.SelectedIndex);
+
+            // First, Prev, Next and Last, staying within the pages.
+            ZButtonEx[] buttons = view.Controls.OfType<ZButtonEx>().ToArray();
+            List<int> selected = new List<int>();
+            foreach (int b in new[] { 2, 1, 1, 0, 1, 3, 2 })
+            {
+                Mouse(buttons[b], "OnMouseClick", new Point(2, 2));
+                selected.Add(view.SelectedIndex);
+            }
+            Assert.Equal(new[] { 3, 2, 1, 0, 0, 3, 3 }, selected);
+            Assert.True(view.TabPages[3].Visible);
+            Assert.False(view.TabPages[0].Visible);
+        }
+
+        [Fact]
+        public void DrawerPanelsLayOutAndCollapse()
+        {
+            ZDrawerPanelContainer container = new ZDrawerPanelContainer { Horizontal = true };
+            ZDrawerPanel[] panels = { new ZDrawerPanel(), new ZDrawerPanel() };
+            foreach (ZDrawerPanel p in panels)
+            {
+                p.HeaderPosition = DirectionType.Left;
+                container.Add(p);
+            }
+            Show(container, 306, 200);
+            container.ReLayout();
+            Application.DoEvents();
+            Assert.Equal(3, container.Controls.Count);
+            Assert.Equal(new[] { DockStyle.Left, DockStyle.Fill }, panels.Select(p => p.Dock).ToArray());
+            Assert.Equal(new[] { 0, 156 }, panels.Select(p => p.Left));
+            Assert.Equal(new[] { 150, 150 }, panels.Select(p => p.Width));
+
+            ZDrawerPanel panel = Show(new ZDrawerPanel(), 200, 150);
+            List<string> events = new List<string>();
+            panel.OnDrawerButtonClicked += (s, e) => events.Add("drawer " + panel.Expanded);
+            panel.OnCloseButtonClicked += (s, e) => events.Add("close");
+            Mouse(panel.Controls.OfType<ZDrawerButton>().Single(), "OnMouseClick", new Point(2, 2));
+            panel.HideContent();
+            Assert.Equal(new Size(200, 16), panel.Size);
+            Assert.False(panel.ContentCtrl.Visible);
+            panel.ShowContent(new Rectangle(0, 0, 200, 150));
+            Assert.Equal(new Size(200, 150), panel.Size);
+            Assert.True(panel.ContentCtrl.Visible);
+            Mouse(panel.Controls.OfType<ZCloseButton>().Single(), "OnMouseClick", new Point(2, 2));
+            Assert.Equal(new[] { "drawer False", "close" }, events);
+            Assert.False(panel.Visible);
+        }
+    }
+}
