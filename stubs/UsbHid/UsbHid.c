@@ -47,8 +47,7 @@
 #define ERR_DAT_TYPE 3
 
 static int opened;
-static unsigned int readState, writeState, revState, errCode, lastError;
-static unsigned int readTimeout, writeTimeout, readNumber, writeNumber;
+static unsigned int readState, writeState, lastError;
 static __thread unsigned char reply[BUF_SIZE];
 static __thread int hasReply;
 
@@ -218,7 +217,7 @@ int HID_Init(unsigned int pid, unsigned int vid)
     running = downloading = hasReply = 0;
     memset(ram, 0, sizeof(ram));
     memset(rom, 0, sizeof(rom));
-    readState = writeState = revState = errCode = lastError = 0;
+    readState = writeState = lastError = 0;
     return 1;
 }
 
@@ -262,19 +261,20 @@ void HID_GetRevData(unsigned char *dat)
         memcpy(dat, reply, BUF_SIZE);
 }
 
-void HID_SetReadTimeout(unsigned int tm) { readTimeout = tm; }
-void HID_SetWriteTimeout(unsigned int tm) { writeTimeout = tm; }
+/* Replies come at once and every packet is whole, so timeouts and counts change nothing. */
+void HID_SetReadTimeout(unsigned int tm) { (void)tm; }
+void HID_SetWriteTimeout(unsigned int tm) { (void)tm; }
 unsigned int HID_GetReadState(void) { return readState; }
 unsigned int HID_GetWriteState(void) { return writeState; }
-unsigned int HID_GetRevState(void) { return revState; }
-unsigned int HID_GetErrCode(void) { return errCode; }
+unsigned int HID_GetRevState(void) { return 0; }
+unsigned int HID_GetErrCode(void) { return 0; }
 unsigned int HID_GetLastError(void) { return lastError; }
-void HID_SetReadNumber(unsigned int num) { readNumber = num; }
-void HID_SetWriteNumber(unsigned int num) { writeNumber = num; }
+void HID_SetReadNumber(unsigned int num) { (void)num; }
+void HID_SetWriteNumber(unsigned int num) { (void)num; }
 
 void HID_ResetParameters(void)
 {
-    readState = writeState = revState = errCode = lastError = 0;
+    readState = writeState = lastError = 0;
 }
 
 /* Offsets and length count bytes; MemCopy32 binds the same entry for uint arrays. */
