@@ -61,6 +61,25 @@ namespace Tests
                 .Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0) });
         }
 
+        /// <summary>
+        /// Clicks p, in the list's client coordinates, the way Mono's ListView takes a click: its
+        /// item area gets the button messages and reads the place from the pointer, which is moved
+        /// there first. twice makes it a double-click.
+        /// </summary>
+        static void Click(ListView list, Point p, bool twice)
+        {
+            Control items = (Control)typeof(ListView).GetField("item_control", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(list);
+            Cursor.Position = list.PointToScreen(p);
+            p = items.PointToClient(Cursor.Position);
+            MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.Instance | BindingFlags.NonPublic);
+            // WM_LBUTTONDOWN, WM_LBUTTONUP and WM_LBUTTONDBLCLK.
+            foreach (int msg in twice ? new[] { 0x201, 0x202, 0x203, 0x202 } : new[] { 0x201, 0x202 })
+            {
+                wndProc.Invoke(items, new object[] { Message.Create(items.Handle, msg, (IntPtr)(msg == 0x202 ? 0 : 1), (IntPtr)(p.Y << 16 | p.X)) });
+            }
+            Application.DoEvents();
+        }
+
         static Point Center(Rectangle rc)
         {
             return new Point(rc.Left + rc.Width / 2, rc.Top + rc.Height / 2);
@@ -148,14 +167,19 @@ namespace Tests
             list.OnListTreeViewDoubleClick += (s, e) => clicked = e.SubItem;
             Show(ex, 420, 200);
 
-            Mouse(list, "OnMouseClick", Center(parent.PlusBounds));
+            Click(list, Center(parent.PlusBounds), false);
             Assert.Equal(new[] { "flags", "carry", "zero" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
-            Assert.True(Edit(list, Center(list.Items[2].SubItems[2].Bounds), "7F"));
+            TextBox edit = list.Controls.OfType<TextBox>().Single();
+            Click(list, Center(list.Items[2].SubItems[2].Bounds), true);
+            Assert.True(edit.Visible);
+            edit.Text = "7F";
+            edit.Hide();
             Assert.Equal(new[] { "33 127" }, changes.Select(e => e.Addr + " " + e.Value));
             Assert.Equal("7FH", list.Items[2].SubItems[2].Text);
-            Assert.False(Edit(list, Center(list.Items[1].SubItems[1].Bounds), "0"));
+            Click(list, Center(list.Items[1].SubItems[1].Bounds), true);
+            Assert.False(edit.Visible);
             Assert.Equal("0021H", clicked.Text);
-            Mouse(list, "OnMouseClick", Center(parent.PlusBounds));
+            Click(list, Center(parent.PlusBounds), false);
             Assert.Equal(new[] { "flags" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
         }
 
@@ -231,6 +255,23 @@ namespace Tests
             Assert.Equal(new[] { 3, 2, 1, 0, 0, 3, 3 }, selected);
             Assert.True(view.TabPages[3].Visible);
             Assert.False(view.TabPages[0].Visible);
+
+            // Removal takes every page of the name out of the headers and the body, and shows the
+            // page at the selected position, or the last one when that position is gone.
+            view.AddPage("D");
+            view.AddPage("D");
+            view.ShowPage("A");
+            List<ZFlatTabViewPage> removed = view.TabPages.Where(p => p.Name == "A" || p.Name == "D").ToList();
+            view.RemovePage("A");
+            view.RemovePage("D");
+            Assert.Equal(new[] { "B", "C", "F" }, view.TabPages.Select(p => p.Name));
+            Assert.All(removed, p => Assert.Null(p.Parent));
+            Assert.Equal(new[] { true, false, false }, view.TabPages.Select(p => p.Visible));
+            view.ShowPage(page);
+            Assert.Equal(new[] { false, false, true }, view.TabPages.Select(p => p.Visible));
+            view.RemovePage("F");
+            Assert.Equal(1, view.SelectedIndex);
+            Assert.True(view.TabPages[1].Visible);
         }
 
         [Fact]

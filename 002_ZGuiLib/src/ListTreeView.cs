@@ -41,7 +41,7 @@ namespace ZGuiLib
 
       this.View = View.Details;
       this.OwnerDraw = true;
-      this.FullRowSelect = false;
+      this.FullRowSelect = true;
       this.ShowLevelLine = true;
       this.HotTracking = false;
       this.ShowIntervalLine = true;

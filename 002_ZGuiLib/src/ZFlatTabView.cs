@@ -321,8 +321,7 @@ namespace ZGuiLib
 
             page.Parent = _panelBody;
 
-            // Index follows creation order. ShowPage passes it to SwitchToTabpage as a position in
-            // TabPages.
+            // Index follows creation order, so after RemovePage it is no position in TabPages.
             page.Index = _index++;
 
             TabPages.Add(page);
@@ -359,12 +358,28 @@ namespace ZGuiLib
 
         public void RemovePage(string name)
         {
-            for (int i = 0; i < TabPages.Count; ++i)
+            // Walks backwards so that a removal does not step past the page after it.
+            for (int i = TabPages.Count - 1; i >= 0; --i)
             {
                 if (TabPages[i].Name == name)
                 {
+                    _panelBody.Controls.Remove(TabPages[i]);
                     TabPages.RemoveAt(i);
                 }
+            }
+
+            // The page at the selected position is shown, the last one when that position is gone.
+            // SwitchToTabpage skips the position already selected, so the selection is cleared first.
+            int index = Math.Min(SelectedIndex, TabPages.Count - 1);
+            SelectedIndex = -1;
+            if (index >= 0)
+            {
+                SwitchToTabpage(index);
+            }
+            else
+            {
+                SelectedIndex = 0;
+                Invalidate();
             }
         }
 
@@ -373,7 +388,7 @@ namespace ZGuiLib
             var page = FindPage(name);
             if (page != null)
             {
-                SwitchToTabpage(page.Index);
+                SwitchToTabpage(TabPages.IndexOf(page));
             }
         }
 
