@@ -160,6 +160,12 @@ namespace Tests
                 child.SubItems.Add("0021H");
                 child.SubItems.Add("01H");
                 parent.AddItem(child);
+                if (bit == "carry")
+                {
+                    // Already expanded, so its own child comes out with it, directly below.
+                    child.Expanded = true;
+                    child.AddItem(new ZListTreeViewItem { Text = "borrow", Level = 2 });
+                }
             }
             list.AddItem(parent);
             list.OnValueChanged += OnValueChanged;
@@ -168,14 +174,14 @@ namespace Tests
             Show(ex, 420, 200);
 
             Click(list, Center(parent.PlusBounds), false);
-            Assert.Equal(new[] { "flags", "carry", "zero" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
+            Assert.Equal(new[] { "flags", "carry", "borrow", "zero" }, list.Items.Cast<ListViewItem>().Select(i => i.Text));
             TextBox edit = list.Controls.OfType<TextBox>().Single();
-            Click(list, Center(list.Items[2].SubItems[2].Bounds), true);
+            Click(list, Center(list.Items[3].SubItems[2].Bounds), true);
             Assert.True(edit.Visible);
             edit.Text = "7F";
             edit.Hide();
             Assert.Equal(new[] { "33 127" }, changes.Select(e => e.Addr + " " + e.Value));
-            Assert.Equal("7FH", list.Items[2].SubItems[2].Text);
+            Assert.Equal("7FH", list.Items[3].SubItems[2].Text);
             Click(list, Center(list.Items[1].SubItems[1].Bounds), true);
             Assert.False(edit.Visible);
             Assert.Equal("0021H", clicked.Text);

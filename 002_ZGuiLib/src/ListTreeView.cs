@@ -478,20 +478,19 @@ namespace ZGuiLib
     {
       if (ltvt.Items.Count > 0)
       {
-        // Children are inserted directly below the parent row. An expanded child first inserts its
-        // own children, which pushes itself further down.
+        // Children are inserted directly below the parent row. An expanded child then inserts its
+        // own children below itself, and the next child goes after them.
         int index = ltvt.Index + 1;
         for (int i = 0; i < ltvt.Items.Count; i++)
         {
           ZListTreeViewItem childItem = ltvt.Items[i];
+          int count = this.Items.Count;
+          this.Items.Insert(index, ltvt.Items[i]);
           if (childItem.Expanded)
           {
-            // Recursing before the insert runs while childItem.Index is still -1. Expanded
-            // grandchildren are therefore placed relative to that, not below the child.
             this.ExpandItem(childItem);
           }
-          this.Items.Insert(index, ltvt.Items[i]);
-          index++;
+          index += this.Items.Count - count;
         }
       }
       ltvt.Expanded = true;
