@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 using DebugService;
@@ -42,6 +43,35 @@ namespace Tests
             d.OnStartDebug();
             started.Add(d);
             return d;
+        }
+
+        /// <summary>
+        /// Closes each error box as a user would, naming it in shown, and a step-out dialog that
+        /// stays open for 5 s, as "stuck".
+        /// </summary>
+        static System.Windows.Forms.Timer CloseErrorBoxes(List<string> shown)
+        {
+            HashSet<Form> closed = new HashSet<Form>();
+            int stepOutTicks = 0;
+            System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 };
+            closer.Tick += (s, e) =>
+            {
+                List<Form> forms = Application.OpenForms.Cast<Form>().ToList();
+                // A box shown on the step-out task belongs to that thread, so it is closed there.
+                foreach (Form f in forms.Where(f => f.Text == "Error" && closed.Add(f)))
+                {
+                    shown.Add(f.Text);
+                    f.BeginInvoke(new MethodInvoker(f.Close));
+                }
+                stepOutTicks = forms.Any(f => f.Text == "跳出过程") ? stepOutTicks + 1 : 0;
+                if (stepOutTicks > 50)
+                {
+                    shown.Add("stuck");
+                    forms.First(f => f.Text == "跳出过程").Close();
+                }
+            };
+            closer.Start();
+            return closer;
         }
 
         static List<Breakpoint> Breakpoints(params object[] fileLines)
@@ -157,8 +187,104 @@ namespace Tests
             Assert.Equal(-1, picc.GetPCLineNum(5));
             Assert.Equal("Main Entry not found", Assert.Throws<Exception>(() => picc.OnReset()).Message);
 
+            // Loaded again after a rebuild that moved the function, only the new lines stand.
+            File.WriteAllText(Path.Combine(dir, "a.d"), "c 5 0006 sub \"lib.c\"\nc 5 0007 sub \"lib.c\"\n");
+            picc.OnStartDebug();
+            Assert.Empty(picc.GetBreakpointAddrs(Breakpoints("lib.c", 3)));
+            Assert.Equal(new List<uint> { 6 }, picc.GetBreakpointAddrs(Breakpoints("lib.c", 5)));
+
             File.WriteAllText(Path.Combine(dir, "b.cof"), "");
             Assert.Equal("Generate .d File CMD Run Error", Assert.Throws<Exception>(() => Start("picc", "b.prj")).Message);
+        }
+
+        [Fact]
+        public void PiccStepOverHaltedMidLineRunsOverTheCallAtThePC()
+        {
+            Assert.True(Ide.Download(Ide.RomPackets(rom)));
+            // Line 3 is the GOTO at 0 and the CALL at 1.
+            File.WriteAllText(Path.Combine(dir, "m.cof"), "");
+            File.WriteAllText(Path.Combine(dir, "m.d"), "c 3 0000 main \"m.c\"\nc 3 0001 main \"m.c\"\nc 4 0002 main \"m.c\"\nc 8 0006 sub \"m.c\"\nc 9 0007 sub \"m.c\"\n");
+            IDebuger picc = Start("picc", "m.prj");
+            List<DebugUpdateValueEventArgs> pcs = new List<DebugUpdateValueEventArgs>();
+            picc.OnUpdatePC += (s, e) => pcs.Add(e);
+            picc.OnReset();
+            Ide.SetBreakpoints(picc, new List<uint> { 1 });
+            picc.OnRun();
+            Assert.Equal(1u, picc.CurrentPC);
+            picc.OnStepOver();
+            Assert.Equal(Tuple.Create(4, 2u), Tuple.Create(pcs.Last().Line, pcs.Last().PCValue));
+        }
+
+        /// <summary>
+        /// Step-out runs on its own task: over a call, showing the state and closing on the
+        /// dialog's thread, then ended by a state query and by a step that get no reply, each with
+        /// one error box.
+        /// </summary>
+        [Fact]
+        public void StepOutRunsOverACallAndEndsOnADeviceError()
+        {
+            // GOTO 1, CALL 3, GOTO 2, then the routine at 3: CALL 5, RETURN; 5: RETURN.
+            uint[] calls = { 0x2801, 0x2003, 0x2802, 0x2005, 0x0008, 0x0008 };
+            Assert.True(Ide.Download(Ide.RomPackets(calls)));
+            IDebuger d = Ide.CreateDebuger("disasm", calls);
+            d.OnStartDebug();
+            started.Add(d);
+            List<string> shown = new List<string>();
+            System.Windows.Forms.Timer closer = CloseErrorBoxes(shown);
+            UsbCommand queryState = d.CmdQueryState;
+            Action intoTheRoutine = () =>
+            {
+                d.OnReset();
+                d.OnStepIn();
+                d.OnStepIn();
+                Assert.Equal(3u, d.CurrentPC);
+            };
+
+            List<bool> tipOnItsThread = new List<bool>();
+            d.OnProcessorState += (s, e) =>
+            {
+                FormDebugerAsmStepOut stepOut = s as FormDebugerAsmStepOut;
+                if (stepOut != null && e.Command == d.CmdQueryState)
+                {
+                    e.State.Tip = "stopped";
+                    Label label = (Label)typeof(FormDebugerAsmStepOut).GetField("label1", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(stepOut);
+                    label.TextChanged += (s2, e2) => tipOnItsThread.Add(!label.InvokeRequired);
+                }
+            };
+            intoTheRoutine();
+            d.OnStepOut();
+            Assert.Equal(new[] { true }, tipOnItsThread);
+            Assert.Equal(2u, d.CurrentPC);
+
+            intoTheRoutine();
+            Control.CheckForIllegalCrossThreadCalls = true;
+            try
+            {
+                d.OnStepOut();
+            }
+            finally
+            {
+                Control.CheckForIllegalCrossThreadCalls = false;
+            }
+            Assert.Equal(2u, d.CurrentPC);
+            Assert.Empty(shown);
+
+            intoTheRoutine();
+            d.CmdQueryState = new UsbCommand(UsbCommand.PKG_TYPE_ACK, Ide.CmdIdQueryState, "QueryState");
+            d.OnStepOut();
+            for (int i = 0; i < 10; i++)
+            {
+                Application.DoEvents();
+                Thread.Sleep(100);
+            }
+            Assert.Equal(new[] { "Error" }, shown);
+            Assert.Equal(4u, d.CurrentPC);
+
+            d.CmdQueryState = queryState;
+            d.CmdStep = new UsbCommand(UsbCommand.PKG_TYPE_ACK, Ide.CmdIdStep, "Step");
+            d.OnStepOut();
+            closer.Dispose();
+            Assert.Equal(new[] { "Error", "Error" }, shown);
         }
 
         [Fact]
@@ -182,17 +308,8 @@ namespace Tests
             List<UsbDataCommand> packets = Ide.RomPackets(rom);
             packets[0].DatType = 7;
             List<string> shown = new List<string>();
-            // The dialog reports the error in a message box; this closes it as a user would.
-            System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 100 };
-            closer.Tick += (s, e) =>
-            {
-                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Text == "Error").ToList())
-                {
-                    shown.Add(f.Text);
-                    f.Close();
-                }
-            };
-            closer.Start();
+            // The dialog reports the error in a message box.
+            System.Windows.Forms.Timer closer = CloseErrorBoxes(shown);
             Assert.False(Ide.Download(packets));
             closer.Dispose();
             Assert.Equal(new[] { "Error" }, shown);

@@ -163,9 +163,11 @@ namespace DebugService
                     DebugServiceGlobal.InfoOutput(data.Name + ":" + "ReadData Waiting start event...");
                     data.startReadData.Wait();
                     // Both events are reset: startReadData so that one Set gives one pass, and
-                    // stopReadData to mark the thread busy.
+                    // stopReadData to mark the thread busy. runCmds is cleared so that a pass that
+                    // sends nothing raises no OnUpdateValue.
                     data.startReadData.Reset();
                     data.stopReadData.Reset();
+                    runCmds = false;
 
                     DebugServiceGlobal.InfoOutput(data.Name + ":" + "ReadData running");
                     // Checked after waking, so the Set in RamReaderExit ends the thread without

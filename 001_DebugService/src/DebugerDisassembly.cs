@@ -537,6 +537,7 @@ namespace DebugService
             fstop.OnProcessorState += OnProcessorState;
             fstop.ShowDialog();
             fstop.OnProcessorState -= OnProcessorState;
+            fstop.Dispose();
             // The PC is re-read after every stop because the device, not this class, decides where
             // execution halted.
             CurrentPC = GetPC();
@@ -774,9 +775,8 @@ namespace DebugService
             for (int i = 0; i < dServer.ListFileLineList.Count; i ++)
             {
                 AsmListFileLineItem item = dServer.ListFileLineList[i];
-                // Each line keeps a single address, the last one read for it, because CodeList is
-                // cleared before adding. Stepping therefore always takes the single-word path for
-                // these lines.
+                // A line read again adds its address to the line's list, so a line of several
+                // machine words keeps all of them, in file order.
                 if (!LineMap.ContainsKey( (UInt32) item.LineNum))
                 {
                     //Line表
@@ -793,7 +793,6 @@ namespace DebugService
                     AsmLineItem lines = LineMap[(uint)item.LineNum];
                     lines.FilePath = null;
                     lines.LineNum = item.LineNum;
-                    lines.CodeList.Clear();
                     lines.CodeList.Add(new Tuple<UInt32, UInt32>(item.Addr, MachCodes[item.Addr]));
 
                 }

@@ -160,8 +160,9 @@ namespace DebugService
             //读取信息 然后保存 
             FileStream fs1 = new FileStream(path, FileMode.Open, FileAccess.Read);
             StreamReader sr1 = new StreamReader(fs1, Encoding.Default);
-            // The dictionaries are replaced, but CodeLineList is not, so calling this twice
-            // appends to the old records and builds the new tables from both sets.
+            // The records and the tables are replaced, so a second call, e.g. after a rebuild,
+            // builds the tables from the new file alone.
+            CodeLineList = new List<Tuple<int, UInt32, string, string>>();
             RomAddrDictionary = new Dictionary<uint, RomAddrItem>() ;
             FunctionsDictionary = new Dictionary<string, FunctionItem>();
             CfileDictionary = new Dictionary<string, FileItem>();

@@ -191,8 +191,8 @@ namespace DebugService
                         }
                         if (server.RomAddrDictionary.ContainsKey(CurrentPC))
                         {
-                            // Only LineNum is compared, not FilePath.
-                            if (server.RomAddrDictionary[CurrentPC].LineNum == romaddr.LineNum)
+                            // The same line number in another file is another line.
+                            if (server.RomAddrDictionary[CurrentPC].LineNum == romaddr.LineNum && server.RomAddrDictionary[CurrentPC].FilePath == romaddr.FilePath)
                             {
                                 continue;
                             }
@@ -239,9 +239,9 @@ namespace DebugService
                     var romAddrList = server.CfileDictionary[romaddr.FilePath].LinesDictionary[romaddr.LineNum].RomAddrList;
                     for (var i = 0; i < romAddrList.Count; i++)
                     {
-                        // The opcode tested is the one at the line's i-th ROM address in
-                        // MachCodes.
-                        uint regValue = server.MachCodes[romAddrList[i]];
+                        // The opcode tested is the one at the PC, which need not be the line's
+                        // first address, e.g. after a halt mid-line.
+                        uint regValue = server.MachCodes[CurrentPC];
                         var isCallInst = false;
                         InstItem callinst = null;
                         // The first matching CallInsts entry wins. For example, mask 0xF800 with
@@ -291,7 +291,7 @@ namespace DebugService
                         }
                         if (server.RomAddrDictionary.ContainsKey(CurrentPC))
                         {
-                            if (server.RomAddrDictionary[CurrentPC].LineNum == romaddr.LineNum)
+                            if (server.RomAddrDictionary[CurrentPC].LineNum == romaddr.LineNum && server.RomAddrDictionary[CurrentPC].FilePath == romaddr.FilePath)
                             {
                                 continue;
                             }
@@ -397,7 +397,7 @@ namespace DebugService
         /// <summary>
         /// Runs to the first ROM address of the target line. Nothing is sent if the line has no
         /// addresses or the PC is already on one of them. It throws if the file or line is missing
-        /// from the tables. UpdateValue runs only on the branch that moved the target.
+        /// from the tables. UpdateValue runs whenever the line is found, so RAM reads restart.
         /// </summary>
         public virtual void OnRunToLine(string filePath, int lineNum)
         {
@@ -419,9 +419,8 @@ namespace DebugService
 
                     CmdRunToAddr.SendForAck();
                     WaitStop();
-
-                    UpdateValue(true);
                 }
+                UpdateValue(true);
             }
             else
             {
@@ -478,6 +477,7 @@ namespace DebugService
             queryMachineState.OnProcessorState += OnProcessorState;
             queryMachineState.ShowDialog();
             queryMachineState.OnProcessorState -= OnProcessorState;
+            queryMachineState.Dispose();
             CurrentPC = GetPC();
         }
         /// <summary>
@@ -573,9 +573,9 @@ namespace DebugService
         }
 
         /// <summary>
-        /// Breakpoints in unknown files or lines are skipped, and each mapped line gives only its
-        /// first ROM address. The result can therefore be shorter than the input and not aligned
-        /// with it by index.
+        /// Breakpoints in unknown files or lines, or on lines without ROM addresses, are skipped,
+        /// and each mapped line gives only its first ROM address. The result can therefore be
+        /// shorter than the input and not aligned with it by index.
         /// </summary>
         public virtual List<uint> GetBreakpointAddrs(List<Breakpoint> breakpoints)
         {
@@ -585,7 +585,7 @@ namespace DebugService
                 if (server.CfileDictionary.ContainsKey(breakpoints[i].FilePath))
                 {
                     var cfile = server.CfileDictionary[breakpoints[i].FilePath];
-                    if (cfile.LinesDictionary.ContainsKey(breakpoints[i].LineNum))
+                    if (cfile.LinesDictionary.ContainsKey(breakpoints[i].LineNum) && cfile.LinesDictionary[breakpoints[i].LineNum].RomAddrList.Count > 0)
                     {
                         var cline = cfile.LinesDictionary[breakpoints[i].LineNum];
                         breakpointAddrs.Add(cline.RomAddrList[0]);

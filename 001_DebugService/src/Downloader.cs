@@ -22,6 +22,7 @@ namespace DebugService
             fromDownLad.CmdDownload = CmdDownload;
             fromDownLad.DataCmdList = DataCmdList;
             fromDownLad.ShowDialog();
+            fromDownLad.Dispose();
             return fromDownLad.DownSuccess;
         }
     }

@@ -7,8 +7,8 @@ namespace DebugService
     /// <summary>
     /// Modal dialog that runs the target until the current routine returns. Each pass decodes the
     /// instruction at CurrentPC. A call is run over like step-over, a return is single-stepped and
-    /// ends the loop, and anything else is single-stepped. The dialog closes itself when the loop
-    /// ends.
+    /// ends the loop, and anything else is single-stepped. The dialog closes itself on the UI thread
+    /// when the loop ends, after showing any error that ended it.
     /// </summary>
     public class FormDebugerAsmStepOut : Form
     {
@@ -72,7 +72,22 @@ namespace DebugService
             taskStoped = new System.Threading.ManualResetEventSlim(false);
             closeWindow = false;
             Task t = new Task(OnStepOut);
+            t.ContinueWith(OnStepOutEnded, TaskScheduler.FromCurrentSynchronizationContext());
             t.Start();
+        }
+
+        /// <summary>
+        /// Runs on the UI thread once the step-out task has ended, however it ended.
+        /// </summary>
+        void OnStepOutEnded(Task t)
+        {
+            if (t.IsFaulted)
+            {
+                Exception e = t.Exception.InnerException;
+                DebugServiceGlobal.ErrorOutput(e.Message + e.StackTrace);
+                MessageBox.Show(e.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            }
+            this.Close();
         }
 
         /// <summary>
@@ -167,7 +182,7 @@ namespace DebugService
                                 state.State  = new ProcessorState();
                                 if (OnProcessorState != null)
                                     OnProcessorState(this, state);
-                                this.label1.Text = state.State.Tip;
+                                this.Invoke(new MethodInvoker(delegate { this.label1.Text = state.State.Tip; }));
                                 if (state.State.Stop)
                                     break;
                             }
@@ -178,7 +193,8 @@ namespace DebugService
                         {
                             DebugServiceGlobal.ErrorOutput(e.Message + e.StackTrace);
                             MessageBox.Show(e.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
-                            this.Close();
+                            // Ends both loops; the dialog closes when the task has ended.
+                            closeWindow = true;
                         }
                     }
 
@@ -223,7 +239,6 @@ namespace DebugService
             }
 
             DebugServiceGlobal.WarningOutput("Stepout task finished");
-            this.Close();
         }
 
         void WaitStop()

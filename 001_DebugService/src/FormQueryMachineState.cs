@@ -89,6 +89,7 @@ namespace DebugService
         private void FormQueryMachineState_FormClosed(object sender, FormClosedEventArgs e)
         {
             queryTimer.Tick -= QueryTimer_Tick;
+            queryTimer.Dispose();
         }
     }
 }

@@ -50,7 +50,7 @@ namespace DebugService
             {
                 if (value == 1)
                 {
-                    this.progressBar1.Value = count++;
+                    this.progressBar1.Value = ++count;
                 }
                 else if (value == 2)
                 {

@@ -149,11 +149,14 @@ namespace DebugService
         {
             try
             {
-                // The gate is reset right after the wait, so only one caller at a time passes into
-                // the native send; the finally block reopens it even when a check below throws,
-                // otherwise every later send would block forever.
-                _deviceFree.Wait();
-                _deviceFree.Reset();
+                // The wait and the reset are taken under one lock, so only one caller at a time
+                // passes into the native send; the finally block reopens the gate even when a check
+                // below throws, otherwise every later send would block forever.
+                lock (_deviceFree)
+                {
+                    _deviceFree.Wait();
+                    _deviceFree.Reset();
+                }
                 if (dat == null)
                 {
                     DebugServiceGlobal.ErrorOutput("发送的数据为null");

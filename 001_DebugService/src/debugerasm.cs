@@ -289,7 +289,7 @@ namespace DebugService
         }
         /// <summary>
         /// Runs to the first address recorded for the line. A known file with an unmapped line
-        /// returns without running or restarting the RAM reader; an unknown file throws.
+        /// returns without running, after restarting the RAM reader; an unknown file throws.
         /// </summary>
         public virtual void OnRunToLine(string filePath, int line)
         {
@@ -309,9 +309,9 @@ namespace DebugService
                     this.CmdRunToAddr.Dat[1] = (byte)((addr >> 8) & 0xFF);
                     this.CmdRunToAddr.SendForAck();
                     WaitStop();
-                    UpdateValue(true);
-                    return;
                 }
+                UpdateValue(true);
+                return;
             }
             else
             {
@@ -342,6 +342,7 @@ namespace DebugService
             form.OnProcessorState += this.OnProcessorState;
             form.ShowDialog();
             form.OnProcessorState -= this.OnProcessorState;
+            form.Dispose();
             this.CurrentPC = GetPC();
             return;
         }
