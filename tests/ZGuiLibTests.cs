@@ -57,8 +57,12 @@ namespace Tests
         /// </summary>
         static void Mouse(Control c, string handler, Point p)
         {
-            c.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
-                .Invoke(c, new object[] { new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0) });
+            Handle(c, handler, new MouseEventArgs(MouseButtons.Left, 1, p.X, p.Y, 0));
+        }
+
+        static void Handle(Control c, string handler, EventArgs e)
+        {
+            c.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(c, new object[] { e });
         }
 
         /// <summary>
@@ -113,19 +117,50 @@ namespace Tests
             hex.OldData = new uint[40];
             hex.DataMask = Enumerable.Repeat(1u, 40).ToArray();
             hex.DataMask[18] = 0;
+            // Display index i shows data element i ^ 1.
+            hex.AddrMap = Enumerable.Range(0, 40).Select(i => (uint)(i ^ 1)).ToArray();
             hex.OnValueChanged += OnValueChanged;
             Show(hex, 600, 200);
             Assert.Equal(3, hex.LineCount);
             Assert.Equal(Tuple.Create(0, 40), hex.GetVisableAddr());
 
-            // Line 1, cells 1 and 2: each cell is three characters wide after a six-character address.
+            // Each cell is three characters wide after a six-character address.
             SizeF ch = hex.CharSize;
-            Func<int, Point> cell = col => new Point(2 + (int)(ch.Width * (6 + 3 * col + 1)), 2 + (int)(hex.LineHeight * 1.5));
-            Assert.True(Edit(hex, cell(1), "A5"));
+            Func<int, int, Point> cell = (line, col) => new Point(2 + (int)(ch.Width * (6 + 3 * col + 1)), 2 + (int)(hex.LineHeight * (line + 0.5)));
+            Assert.True(Edit(hex, cell(1, 1), "A5"));
             Assert.Equal(new[] { "17 A5 1" }, changes.Select(e => e.Addr + " " + e.Value.ToString("X") + " " + e.Size));
-            Assert.Equal(0xA5u, hex.Data[17]);
-            Assert.False(Edit(hex, cell(2), "11"));
+            Assert.Equal(0xA5u, hex.Data[16]);
+            Assert.Equal(0u, hex.Data[17]);
+            Assert.True(Edit(hex, cell(1, 1), "zz"));
+            Assert.False(Edit(hex, cell(1, 2), "11"));
+            // Line 2 holds data from column 0 to 7 only.
+            Assert.False(Edit(hex, cell(2, 10), "11"));
             Assert.Single(changes);
+            Assert.Equal(0xA5u, hex.Data[16]);
+        }
+
+        [Fact]
+        public void HexDataViewGoesToAnAddressAndCommitsAnEditWhenScrolled()
+        {
+            ZHexDataView hex = Show(new ZHexDataView(), 600, 200);
+            hex.OnValueChanged += OnValueChanged;
+            VScrollBar bar = hex.Controls.OfType<VScrollBar>().Single();
+            bar.Value = (int)(hex.LineHeight * 5);
+            Assert.Equal(80, hex.GetVisableAddr().Item1);
+            hex.Goto(0x200);
+            Assert.Equal(0x200, hex.GetVisableAddr().Item1);
+
+            // Open on the first line, the edit box is committed as that line scrolls away.
+            Point first = new Point(2 + (int)(hex.CharSize.Width * 7), 2 + (int)(hex.LineHeight / 2));
+            Mouse(hex, "OnMouseDown", first);
+            Mouse(hex, "OnMouseDoubleClick", first);
+            TextBox edit = hex.Controls.OfType<TextBox>().Single();
+            Assert.True(edit.Visible);
+            edit.Text = "5A";
+            bar.Value = (int)(hex.LineHeight * 3);
+            Assert.False(edit.Visible);
+            Assert.Equal(new[] { "512 5A" }, changes.Select(e => e.Addr + " " + e.Value.ToString("X")));
+            Assert.Equal(0x5Au, hex.Data[0x200]);
         }
 
         [Fact]
@@ -140,7 +175,23 @@ namespace Tests
             Assert.True(Edit(view, cell(1, 2), "3C"));
             Assert.Equal(new[] { "10 3C" }, changes.Select(e => e.Addr + " " + e.Value.ToString("X")));
             Assert.Equal(0x3Cu, view.Data[10]);
+            Assert.True(Edit(view, cell(1, 2), "zz"));
             Assert.False(Edit(view, cell(1, 3), "11"));
+            // Row 2 ends with Data at column 3; neither a double-click nor Enter opens column 5.
+            Assert.False(Edit(view, cell(2, 5), "11"));
+            Handle(view, "OnKeyPress", new KeyPressEventArgs('\r'));
+            Assert.False(view.Controls.OfType<TextBox>().Single().Visible);
+            Assert.Single(changes);
+            Assert.Equal(0x3Cu, view.Data[10]);
+
+            // More values than the default mask covers: those past it show "--" and the whole grid
+            // is painted.
+            bool painted = false;
+            view.Paint += (s, e) => painted = true;
+            view.Data = new uint[200];
+            view.ReLayout();
+            view.Refresh();
+            Assert.True(painted);
         }
 
         [Fact]
@@ -156,7 +207,7 @@ namespace Tests
             parent.SubItems.Add("00H");
             foreach (string bit in new[] { "carry", "zero" })
             {
-                ZListTreeViewItem child = new ZListTreeViewItem { Text = bit, Level = 1, Size = 1 };
+                ZListTreeViewItem child = new ZListTreeViewItem { Text = bit, Level = 1, Size = bit == "zero" ? 2 : 1 };
                 child.SubItems.Add("0021H");
                 child.SubItems.Add("01H");
                 parent.AddItem(child);
@@ -180,8 +231,13 @@ namespace Tests
             Assert.True(edit.Visible);
             edit.Text = "7F";
             edit.Hide();
-            Assert.Equal(new[] { "33 127" }, changes.Select(e => e.Addr + " " + e.Value));
-            Assert.Equal("7FH", list.Items[3].SubItems[2].Text);
+            Assert.Equal(new[] { "33 127 2" }, changes.Select(e => e.Addr + " " + e.Value + " " + e.Size));
+            Assert.Equal("007FH", list.Items[3].SubItems[2].Text);
+            Click(list, Center(list.Items[3].SubItems[2].Bounds), true);
+            edit.Text = "zz";
+            edit.Hide();
+            Assert.Single(changes);
+            Assert.Equal("007FH", list.Items[3].SubItems[2].Text);
             Click(list, Center(list.Items[1].SubItems[1].Bounds), true);
             Assert.False(edit.Visible);
             Assert.Equal("0021H", clicked.Text);
@@ -204,15 +260,23 @@ namespace Tests
             }
             node.KeyCell = node.Cells[2];
             view.TreeView.Nodes.Add(node);
+            // A row with no value to edit has no key cell.
+            ZTreeNodeEx group = new ZTreeNodeEx { Text = "flags" };
+            group.Cells.Add(new ZTreeNodeCell { Text = "flags" });
+            view.TreeView.Nodes.Add(group);
             view.TreeView.OnValueChanged += OnValueChanged;
             Show(view, 420, 200);
             // 420 less 16 for the scroll bar and 4 for the border; the last column takes the rest.
             Assert.Equal(new[] { 0, 120, 200 }, view.Header.Columns.Select(c => c.ClientRect.Left));
             Assert.Equal(200, view.Header.Columns[2].ClientRect.Width);
+            Assert.Equal(120, group.Cells[0].Bounds.Width);
 
             view.TreeView.SelectedNode = node;
             Assert.True(Edit(view.TreeView, Center(node.KeyCell.Bounds), "2A"));
             Assert.Equal(new[] { "32 42" }, changes.Select(e => e.Addr + " " + e.Value));
+            Assert.Equal("2A", node.KeyCell.Text);
+            Assert.True(Edit(view.TreeView, Center(node.KeyCell.Bounds), "zz"));
+            Assert.Single(changes);
             Assert.Equal("2A", node.KeyCell.Text);
         }
 
@@ -230,6 +294,20 @@ namespace Tests
             Mouse(tabs, "OnMouseClick", Center(pages[1].TabButtonBounds));
             Assert.Equal(1, tabs.SelectedIndex);
             Assert.Equal(new[] { false, true }, pages.Select(p => p.Content.Visible));
+            tabs.ClearPages();
+            Assert.All(pages, p => Assert.Null(p.Content.Parent));
+
+            // A strip on the left stacks the tabs down its 26 px.
+            Z3DTabCtrl left = new Z3DTabCtrl { TabPosition = TabAlignment.Left };
+            foreach (Z3DTabPage page in pages)
+            {
+                left.AddPage(page);
+            }
+            Show(left, 300, 150);
+            Assert.True(pages[1].TabButtonBounds.Top > pages[0].TabButtonBounds.Bottom);
+            Assert.True(pages[1].TabButtonBounds.Right <= 26);
+            Mouse(left, "OnMouseClick", Center(pages[1].TabButtonBounds));
+            Assert.Equal(1, left.SelectedIndex);
         }
 
         [Fact]
@@ -252,6 +330,13 @@ namespace Tests
 
             // First, Prev, Next and Last, staying within the pages.
             ZButtonEx[] buttons = view.Controls.OfType<ZButtonEx>().ToArray();
+            // Disabled, a button with only its enabled image draws none.
+            view.ButtonFirstImages = new ImageList();
+            view.ButtonFirstImages.Images.Add(new Bitmap(16, 16));
+            buttons[0].Enabled = false;
+            buttons[0].Refresh();
+            Assert.Empty(errors);
+            buttons[0].Enabled = true;
             List<int> selected = new List<int>();
             foreach (int b in new[] { 2, 1, 1, 0, 1, 3, 2 })
             {
@@ -298,12 +383,26 @@ namespace Tests
             Assert.Equal(new[] { 0, 156 }, panels.Select(p => p.Left));
             Assert.Equal(new[] { 150, 150 }, panels.Select(p => p.Width));
 
+            ZDrawerPanelContainer vertical = new ZDrawerPanelContainer();
+            ZDrawerPanel[] stacked = { new ZDrawerPanel(), new ZDrawerPanel() };
+            foreach (ZDrawerPanel p in stacked)
+            {
+                vertical.Add(p);
+            }
+            Show(vertical, 200, 306);
+            vertical.ReLayout();
+            vertical.ReLayout();
+            Application.DoEvents();
+            Assert.Equal(new[] { 0, 156 }, stacked.Select(p => p.Top));
+            Assert.All(panels.Concat(stacked), p => Assert.Empty(p.ContentCtrl.Controls));
+
             ZDrawerPanel panel = Show(new ZDrawerPanel(), 200, 150);
             List<string> events = new List<string>();
             panel.OnDrawerButtonClicked += (s, e) => events.Add("drawer " + panel.Expanded);
             panel.OnCloseButtonClicked += (s, e) => events.Add("close");
             Mouse(panel.Controls.OfType<ZDrawerButton>().Single(), "OnMouseClick", new Point(2, 2));
             panel.HideContent();
+            Assert.Equal(DirectionType.Bottom, panel.Controls.OfType<ZDrawerButton>().Single().Direction);
             Assert.Equal(new Size(200, 16), panel.Size);
             Assert.False(panel.ContentCtrl.Visible);
             panel.ShowContent(new Rectangle(0, 0, 200, 150));

@@ -94,7 +94,7 @@ namespace ZGuiLib
 
     private string GetDecDataString( int value, int size )
     {
-      return string.Format("{0}", value);
+      return string.Format("{0}", (uint)value);
     }
 
     private string GetFormatDataString( int value, int size )
@@ -121,19 +121,25 @@ namespace ZGuiLib
       if (txtEdit.Visible || updateCnt >= 1)
         return;
       uint value = 0;
+      bool parsed;
       if( DataDisplayFormat == 0 )
       {
-        // A failed parse leaves value at 0, so text that is not a number is written and reported
-        // as 0.
-        uint.TryParse(txtEdit.Text, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out value);
+        parsed = uint.TryParse(txtEdit.Text, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out value);
       }
       else if (DataDisplayFormat == 1)
       {
-        uint.TryParse(txtEdit.Text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out value);
+        parsed = uint.TryParse(txtEdit.Text, System.Globalization.NumberStyles.Integer, System.Globalization.CultureInfo.InvariantCulture, out value);
       }
       else
       {
-        uint.TryParse(txtEdit.Text, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out value);
+        parsed = uint.TryParse(txtEdit.Text, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out value);
+      }
+      // Text that is not a number leaves the row as it was and reports nothing; the list takes
+      // the focus back all the same.
+      if (!parsed)
+      {
+        Focus();
+        return;
       }
       {
         Invalidate();
@@ -162,8 +168,8 @@ namespace ZGuiLib
         uint.TryParse(s, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out addr);
       }
       EventArgsValueChanged eventArgs = new EventArgsValueChanged();
-      // Size is always reported as 1, whatever the row's Size is.
-      eventArgs.Addr = addr; eventArgs.Value = value; eventArgs.Size = 1;
+      // Size is the row's Size, so listeners write back the whole value.
+      eventArgs.Addr = addr; eventArgs.Value = value; eventArgs.Size = SelectedListItem.Size;
       updateCnt++;
       if( OnValueChanged != null )
         OnValueChanged(this, eventArgs);
@@ -199,7 +205,7 @@ namespace ZGuiLib
         StringFormat stringFormat = new StringFormat();
         stringFormat.LineAlignment = StringAlignment.Center;
         Graphics g = e.Graphics;
-        g.FillRectangle(new SolidBrush(SystemColors.ButtonFace), bounds);
+        g.FillRectangle(SystemBrushes.ButtonFace, bounds);
         ColumnHeader column = Columns[e.ColumnIndex];
         if (e.State == ListViewItemStates.Selected)
         {
@@ -210,7 +216,8 @@ namespace ZGuiLib
         {
             ZDrawHelper.DrawRectRaised2(g, bounds);
         }
-        g.DrawString(column.Text, this.Font, new SolidBrush(Color.Black), bounds, stringFormat);
+        g.DrawString(column.Text, this.Font, Brushes.Black, bounds, stringFormat);
+        stringFormat.Dispose();
         return;
     }
 
@@ -341,13 +348,14 @@ namespace ZGuiLib
           if ((e.ItemState & ListViewItemStates.Selected) != 0)
           {
             g.FillRectangle(Brushes.Black, plustextRc);
-            g.DrawString(subItem0.Text, this.Font, new SolidBrush(Color.White), plustextRc, sf);
+            g.DrawString(subItem0.Text, this.Font, Brushes.White, plustextRc, sf);
           }
           else
           {
             g.FillRectangle(Brushes.White, plustextRc);
-            g.DrawString(subItem0.Text, this.Font, new SolidBrush(Color.Black), plustextRc, sf);
+            g.DrawString(subItem0.Text, this.Font, Brushes.Black, plustextRc, sf);
           }
+          sf.Dispose();
 
           if ( ShowIntervalLine )
             g.DrawRectangle(_linePen, new Rectangle(0, rc0.Top, rc0.Right, rc0.Height));
@@ -365,13 +373,14 @@ namespace ZGuiLib
           if ((e.ItemState & ListViewItemStates.Selected) != 0)
           {
             g.FillRectangle(Brushes.Black, rcSub);
-            g.DrawString(subItem.Text, this.Font, new SolidBrush(Color.White), rcSub, sf);
+            g.DrawString(subItem.Text, this.Font, Brushes.White, rcSub, sf);
           }
           else
           {
             g.FillRectangle(Brushes.White, rcSub);
-            g.DrawString(subItem.Text, this.Font, new SolidBrush(Color.Black), rcSub, sf);
+            g.DrawString(subItem.Text, this.Font, Brushes.Black, rcSub, sf);
           }
+          sf.Dispose();
 
           if (ShowIntervalLine)
           {

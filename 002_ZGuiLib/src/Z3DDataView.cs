@@ -229,9 +229,9 @@ namespace ZGuiLib
                         }
                         graphics.DrawRectangle(Pens.LightGray,dirtyRect);
                         string val = "--";
-                        // The length check stops the last, partial row from reading past Data;
-                        // those cells show "--".
-                        if (idx < Data.Length&& MaskData[idx] > 0 )
+                        // The length checks stop the last, partial row from reading past Data, and
+                        // cells past the end of MaskData from reading past it; those cells show "--".
+                        if (idx < Data.Length&& idx < MaskData.Length && MaskData[idx] > 0 )
                         {
                             val = string.Format("{0:X2}", Data[idx]);
                         }
@@ -318,16 +318,17 @@ namespace ZGuiLib
                 _hScrollBar.Maximum = Column*HeaderWidth;
 
                 // HeaderHeight is added before dividing by CellHeight, so with both set to 20 and
-                // the value at 0, the first visible line comes out as 1.
+                // the value at 0, the first visible line comes out as 1; like LastVisibleLine, it is
+                // taken 1 off before OnKeyDown compares it with the 0-based ckRow.
                 FirstVisibleLine = (_vScrollBar.Value + HeaderHeight)/CellHeight;
-                LastVisibleLine = FirstVisibleLine + (ClientRectangle.Height - HeaderHeight - vOffset)/CellHeight;
+                LastVisibleLine = FirstVisibleLine + (ClientRectangle.Height - HeaderHeight - hOffset)/CellHeight;
 
                 if (_vScrollBar.Visible)
                 {
                     vOffset = _vScrollBar.Width;
                 }
                 // FirstVisibleColumn is 1-based by this +1, while ckCol is 0-based; the arrow-key
-                // scrolling in OnKeyDown compares the two as they are.
+                // scrolling in OnKeyDown takes 1 off, as it does for LastVisibleColumn.
                 FirstVisibleColumn = _hScrollBar.Value/HeaderWidth + 1;
                 LastVisibleColumn = Math.Min(Column, FirstVisibleColumn + (ClientRectangle.Width - AddrAreaWidth - vOffset)/HeaderWidth);
             }
@@ -432,10 +433,10 @@ namespace ZGuiLib
                 if (ckCol < Column&&ckRow < row)
                 {
                     int idx = ckCol + ckRow*Column;
-                    // MaskData is indexed with the Data position, so it must be at least as long
-                    // as the rows times Column it is probed with; a value of 0 makes the cell
-                    // read-only and shown as "--".
-                    if (MaskData[idx] > 0)
+                    // Cells of the last row past the end of Data, and cells past the end of
+                    // MaskData, have no value to edit; a mask value of 0 makes the cell read-only
+                    // and shown as "--".
+                    if (idx < Data.Length && idx < MaskData.Length && MaskData[idx] > 0)
                     {
                         ShowEdit();
                     }
@@ -455,8 +456,7 @@ namespace ZGuiLib
             txtEdit.Location = r.Location;
             txtEdit.Size = r.Size;
 
-            // Index ckRow*Column + ckCol can reach row*Column - 1, which is past Data's end when
-            // Data.Length is not a multiple of Column.
+            // Callers open the editor only on a cell inside Data.
             txtEdit.Text = string.Format("{0:X2}",Data[ckRow*Column + ckCol]);
             txtEdit.SelectAll();
             txtEdit.Show();
@@ -477,10 +477,14 @@ namespace ZGuiLib
             if (!txtEdit.Visible && updateCnt < 1)
             {
                 uint val = 0;
-                // When TryParse fails (empty text, letters beyond F, too many digits), val is 0,
-                // so the cell is written as 0 and the event still fires with value 0.
-                uint.TryParse(txtEdit.Text, System.Globalization.NumberStyles.HexNumber,
-                    System.Globalization.CultureInfo.InvariantCulture, out val);
+                // When TryParse fails (empty text, letters beyond F, too many digits), the cell
+                // keeps its value and no event fires; the view takes the focus back all the same.
+                if (!uint.TryParse(txtEdit.Text, System.Globalization.NumberStyles.HexNumber,
+                    System.Globalization.CultureInfo.InvariantCulture, out val))
+                {
+                    Focus();
+                    return;
+                }
                 // This uses the ckRow and ckCol from the moment of the hide, so it depends on
                 // every path that moves the selection hiding the editor first, as OnMouseDown
                 // does.
@@ -503,7 +507,7 @@ namespace ZGuiLib
                 {
                     ckCol--;
                 }
-                if (ckCol < FirstVisibleColumn)
+                if (ckCol < FirstVisibleColumn - 1)
                 {
                     if (_hScrollBar.Value > 0)
                     {
@@ -536,7 +540,7 @@ namespace ZGuiLib
                 {
                     ckRow--;
                 }
-                if (ckRow < FirstVisibleLine)
+                if (ckRow < FirstVisibleLine - 1)
                 {
                     if (_vScrollBar.Value - CellHeight > _vScrollBar.Minimum)
                     {
@@ -583,7 +587,7 @@ namespace ZGuiLib
                 return;
             }
             int idx = ckCol + ckRow*Column;
-            if (MaskData[idx] < 1)
+            if (idx >= Data.Length || idx >= MaskData.Length || MaskData[idx] < 1)
             {
                 return;
             }

@@ -43,8 +43,8 @@ namespace ZGuiLib
             ShowNavigationButton = false;
         }
         /// <summary>
-        /// Any exception is caught and written to the console, so a bad SelectedIndex or an empty
-        /// page list leaves a partly drawn control and never throws.
+        /// Any exception is caught and written to the console. With no page at SelectedIndex, e.g.
+        /// with no pages, no tab is drawn selected.
         /// </summary>
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -77,9 +77,8 @@ namespace ZGuiLib
                     if (SelectedIndex != i)
                         DrawTab(e.Graphics, Pages[i], tabButtonOffset, false);
                 }
-                // Throws when Pages is empty or SelectedIndex is out of range; the catch below
-                // absorbs it.
-                DrawTab(e.Graphics, Pages[SelectedIndex], tabButtonOffset, true);
+                if (SelectedIndex >= 0 && SelectedIndex < Pages.Count)
+                    DrawTab(e.Graphics, Pages[SelectedIndex], tabButtonOffset, true);
                 e.Graphics.ResetClip();
 
                 ZDrawHelper.DrawButton(e.Graphics, State.Normal, rcPrevBtn);
@@ -294,8 +293,8 @@ namespace ZGuiLib
                 }
             }
 
-            // Tabs are always placed left to right along x, even for Left and Right positions,
-            // where the header is only 26 px wide.
+            // Tabs are placed left to right along x, or top to bottom along y for the Left and
+            // Right positions, where the header is only 26 px wide.
             int tabx = rcTabBtn.Left;
             int taby = rcTabBtn.Top;
 
@@ -315,9 +314,17 @@ namespace ZGuiLib
                 // grow.
                 height -= 3;
 
-                page.TabButtonBounds = new Rectangle(new Point(tabx, taby), new Size(length, height));
                 // A 1 px gap separates adjacent tabs.
-                tabx += length + 1;
+                if (TabPosition == TabAlignment.Left || TabPosition == TabAlignment.Right)
+                {
+                    page.TabButtonBounds = new Rectangle(new Point(tabx, taby), new Size(rcTabBtn.Width - 3, length));
+                    taby += length + 1;
+                }
+                else
+                {
+                    page.TabButtonBounds = new Rectangle(new Point(tabx, taby), new Size(length, height));
+                    tabx += length + 1;
+                }
             }
 
             g.Dispose();
@@ -376,10 +383,14 @@ namespace ZGuiLib
             Pages.Add(page);
         }
         /// <summary>
-        /// The removed pages' panels remain children of this control.
+        /// The removed pages' panels are taken out of this control.
         /// </summary>
         public void ClearPages()
         {
+            for (int i = 0; i < Pages.Count; ++i)
+            {
+                Controls.Remove(Pages[i].Content);
+            }
             Pages.Clear();
         }
     }

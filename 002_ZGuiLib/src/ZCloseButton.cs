@@ -24,6 +24,7 @@ namespace ZGuiLib
             Pen p = this.Enabled ? new Pen(Color.Black, 2) : new Pen(Color.Gray, 2);
             e.Graphics.DrawLine(p, new Point(rc.Left, rc.Top), new Point(rc.Right, rc.Bottom));
             e.Graphics.DrawLine(p, new Point(rc.Left, rc.Bottom), new Point(rc.Right, rc.Top));
+            p.Dispose();
         }
     }
 }

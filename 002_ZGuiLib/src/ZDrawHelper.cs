@@ -120,7 +120,7 @@ namespace ZGuiLib
 
             if (en)
             {
-                if (btn.ImgList != null && btn.ImgList.Images[0] != null)
+                if (btn.ImgList != null && btn.ImgList.Images.Count > 0 && btn.ImgList.Images[0] != null)
                 {
                     Image img = btn.ImgList.Images[0];
                     g.DrawImage(img, rcInner, new Rectangle(0, 0, img.Width, img.Height), GraphicsUnit.Pixel);
@@ -128,7 +128,7 @@ namespace ZGuiLib
             }
             else
             {
-                if (btn.ImgList != null && btn.ImgList.Images[1] != null)
+                if (btn.ImgList != null && btn.ImgList.Images.Count > 1 && btn.ImgList.Images[1] != null)
                 {
                     Image img = btn.ImgList.Images[1];
                     g.DrawImage(img, rcInner, new Rectangle(0, 0, img.Width, img.Height), GraphicsUnit.Pixel);

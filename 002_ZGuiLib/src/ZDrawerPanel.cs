@@ -144,9 +144,9 @@ namespace ZGuiLib
 
                 DrawerButton.Location = rcBtn.Location;
                 DrawerButton.Size = new Size(rcBtn.Width, rcBtn.Height);
-                // Resets the arrow on every resize, so a collapsed panel's arrow direction is
-                // overwritten when its size changes.
-                DrawerButton.Direction = DirectionType.Top;
+                // The arrow follows Expanded, as the drawer button sets it, so a collapse that
+                // resizes the panel keeps its arrow.
+                DrawerButton.Direction = Expanded ? DirectionType.Top : DirectionType.Bottom;
 
                 rcBtn.Offset(rcBtn.Width, 0);
 
@@ -163,9 +163,9 @@ namespace ZGuiLib
                     new Size(rc.Width - HEADER_HEIGHT, rc.Height));
 
                 // Left header: close button on top, drawer button below it, and the grip starts 26
-                // pixels down, after both buttons and a 2-pixel gap.
+                // pixels down, after both buttons and a 2-pixel gap, and ends with the header.
                 _rcHandler = new Rectangle(new Point(_rcHeader.Left, _rcHeader.Top + BUTTON_WIDTH * 2 + 2),
-                    new Size(HEADER_HEIGHT, _rcHeader.Height - BUTTON_WIDTH * 2));
+                    new Size(HEADER_HEIGHT, _rcHeader.Height - BUTTON_WIDTH * 2 - 2));
 
                 Rectangle rcBtn = new Rectangle(new Point(_rcHeader.Left, _rcHeader.Top),
                     new Size(BUTTON_WIDTH, BUTTON_WIDTH));
@@ -176,7 +176,7 @@ namespace ZGuiLib
                 rcBtn.Offset(0, rcBtn.Height);
                 DrawerButton.Location = rcBtn.Location;
                 DrawerButton.Size = new Size(rcBtn.Width, rcBtn.Height);
-                DrawerButton.Direction = DirectionType.Left;
+                DrawerButton.Direction = Expanded ? DirectionType.Left : DirectionType.Right;
             }
 
             ContentReLayout();

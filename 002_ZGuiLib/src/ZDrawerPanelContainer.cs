@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace ZGuiLib
@@ -36,6 +37,11 @@ namespace ZGuiLib
         /// </summary>
         public void ReLayout()
         {
+            // The splitters are made anew below, so the old ones are disposed; the panels stay.
+            foreach (ZSplitterCtrl old in this.Controls.OfType<ZSplitterCtrl>().ToList())
+            {
+                old.Dispose();
+            }
             this.Controls.Clear();
 
             int width;
@@ -66,12 +72,10 @@ namespace ZGuiLib
             {
                 _panels[i].Dock = dock;
                 _panels[i].Size = new Size(width, height);
-                RichTextBox rtb = new RichTextBox();
-                rtb.Text = "_panels " + i;
-                _panels[i].ContentCtrl.Controls.Add(rtb);
 
+                // Square, so the splitter keeps its thickness whichever way it docks.
                 ZSplitterCtrl splitter = new ZSplitterCtrl();
-                splitter.Size = new Size(SPLITTER_WIDTH, 0);
+                splitter.Size = new Size(SPLITTER_WIDTH, SPLITTER_WIDTH);
                 splitter.Dock = dock;
 
                 childs.Add(_panels[i]);
@@ -81,9 +85,6 @@ namespace ZGuiLib
             {
                 _panels[i].Dock = DockStyle.Fill;
                 _panels[i].Size = new Size(width, height);
-                RichTextBox rtb = new RichTextBox();
-                rtb.Text = "_panels " + i;
-                _panels[i].ContentCtrl.Controls.Add(rtb);
                 childs.Add(_panels[i]);
             }
             // Controls are added in reverse, because WinForms docks from the last child added.

@@ -196,9 +196,15 @@ namespace ZGuiLib
                 fnt= Font;
             }
 
-            fnt = Font;
-
             g.DrawString(tab.Name, fnt, Brushes.Black, rect, sfstr);
+
+            brush.Dispose();
+            path.Dispose();
+            sfstr.Dispose();
+            if (s)
+            {
+                fnt.Dispose();
+            }
         }
 
         protected override void OnSizeChanged(EventArgs e)

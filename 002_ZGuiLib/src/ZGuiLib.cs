@@ -174,7 +174,7 @@ namespace ZGuiLib
                     {
                         break;
                     }
-                    byte d = (byte)HexView.Data[dataAddr];
+                    byte d = (byte)HexView.Data[(int)HexView.AddrMap[dataAddr]];
                     // A space is shown as "." like non-printables, so blank padding cannot be
                     // confused with data. Other bytes from 0x21 to 0x7E are shown as themselves.
                     if(d == 0x20)
@@ -391,13 +391,16 @@ namespace ZGuiLib
             if (!txtEdit.Visible && updateCnt < 1)
             {
                 uint newData = 0;
-                // If the text does not parse as hex, TryParse leaves newData at 0, so invalid
-                // input is written as zero rather than rejected.
-                UInt32.TryParse(txtEdit.Text, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out newData);
+                // Text that does not parse as hex, or no text, leaves the data as it was and
+                // reports nothing; the view takes the focus back all the same.
+                if (!UInt32.TryParse(txtEdit.Text, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out newData))
+                {
+                    this.Focus();
+                    return;
+                }
 
-                // The value is written at the cell's display index without going through AddrMap,
-                // while painting reads through AddrMap. The two only agree where AddrMap[i] == i.
-                this.Data[ZHexDataCell.CellSelectedInfo.CurSelCell.Addr] = newData;
+                // The value is written through AddrMap, where painting reads it.
+                this.Data[(int)this.AddrMap[ZHexDataCell.CellSelectedInfo.CurSelCell.Addr]] = newData;
                 this.Invalidate();
 
                 EventArgsValueChanged e1 = new EventArgsValueChanged();
@@ -426,18 +429,20 @@ namespace ZGuiLib
 
         private void _hScrollBar_ValueChanged(object sender, System.EventArgs e)
         {
+            // The edit box is hidden, which commits it, while its cell is still selected; the
+            // layout may drop a cell that scrolls out of view.
+            txtEdit.Hide();
             ReLayout();
             Invalidate();
-            txtEdit.Hide();
 
             HexViewClientSizeChanged?.Invoke(this, e);
         }
 
         private void _vScrollBar_ValueChanged(object sender, System.EventArgs e)
         {
+            txtEdit.Hide();
             ReLayout();
             Invalidate();
-            txtEdit.Hide();
             HexViewClientSizeChanged?.Invoke(this, e);
         }
 
@@ -479,9 +484,9 @@ namespace ZGuiLib
         protected override void OnSizeChanged(EventArgs e)
         {
             base.OnSizeChanged(e);
+            txtEdit.Hide();
             ReLayout();
             Invalidate();
-            txtEdit.Hide();
 
             HexViewClientSizeChanged?.Invoke(this, e);
         }
@@ -498,6 +503,8 @@ namespace ZGuiLib
                 return;
             }
             this.AddrOffset = addr;
+            // addr becomes the first line, so the view scrolls back to the top.
+            _vScrollBar.Value = 0;
             ReLayout();
             Invalidate();
         }
@@ -617,11 +624,11 @@ namespace ZGuiLib
                 _vScrollBar.Maximum = (int)System.Math.Round((LineCount + 1) * LineHeight);
 
                 //水平滚动条
-                if(rcAddr.Width + rcAddr.Width + rcData.Width + rcText.Width > _rcClient.Width)
+                if(rcAddr.Width + rcData.Width + (int)textLeft + rcText.Width > _rcClient.Width)
                 {
                     _hScrollBar.Visible = true;
                     _hScrollBar.LargeChange = _rcClient.Width;
-                    _hScrollBar.Maximum = rcAddr.Width + rcAddr.Width + rcData.Width + rcText.Width;
+                    _hScrollBar.Maximum = rcAddr.Width + rcData.Width + (int)textLeft + rcText.Width;
                 }
                 else
                 {
@@ -756,12 +763,13 @@ namespace ZGuiLib
                     }
                 }
 
-                // A click outside every cell leaves nothing selected and forgets the saved
-                // address.
+                // A click outside every cell with data leaves nothing selected and forgets the
+                // saved address and the selected cell.
                 selectedCellAddr = -1;
+                ZHexDataCell.CellSelectedInfo.CurSelCell = null;
                 for (int i = 0; i < this._visibleDataLines.Length; i++)
                 {
-                    for (int j = 0; j < this._visibleDataLines[i].Cells.Length; j++)
+                    for (int j = 0; j < this._visibleDataLines[i].DataCount; j++)
                     {
                         if (_visibleDataLines[i].Cells[j].Bounds.Contains(e.Location))
                         {
@@ -793,10 +801,10 @@ namespace ZGuiLib
             base.OnMouseDoubleClick(e);
             for (int i = 0; i < this._visibleDataLines.Length; i++)
             {
-                for (int j = 0; j < this._visibleDataLines[i].Cells.Length; j++)
+                for (int j = 0; j < this._visibleDataLines[i].DataCount; j++)
                 {
-                    // Masked cells cannot be edited. The edit opens on the cell that the preceding
-                    // mouse-down selected.
+                    // Masked cells, and cells past the end of Data, cannot be edited. The edit
+                    // opens on the cell that the preceding mouse-down selected.
                     if (this._visibleDataLines[i].Cells[j].Bounds.Contains(e.Location) && DataMask[_visibleDataLines[i].Cells[j].Addr] != 0)
                     {
                         ShowEdit();
@@ -821,7 +829,7 @@ namespace ZGuiLib
             this.txtEdit.Location = rc.Location;
             this.txtEdit.Size = rc.Size;
             // X2 is a minimum width, so word and dword values still appear in full.
-            this.txtEdit.Text = string.Format("{0:X2}", Data[curCell.Addr]);
+            this.txtEdit.Text = string.Format("{0:X2}", Data[(int)AddrMap[curCell.Addr]]);
             this.txtEdit.SelectAll();
             this.txtEdit.Show();
             this.txtEdit.Focus();

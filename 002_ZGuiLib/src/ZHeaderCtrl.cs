@@ -20,7 +20,8 @@ namespace ZGuiLib
             CellForeColor = Color.Black;
         }
         /// <summary>
-        /// A new Font is created on every paint, 2 points smaller than the control font.
+        /// A new Font is created on every paint, 2 points smaller than the control font, and
+        /// disposed after drawing.
         /// </summary>
         public void OnPaint(Graphics g, Font font)
         {
@@ -48,6 +49,7 @@ namespace ZGuiLib
                 rect.Inflate(-1, -1);
                 g.DrawString(Text, headerFont, Brushes.Black, (RectangleF)rect);
             }
+            headerFont.Dispose();
         }
     }
     public class ZHeaderCtrl : Panel
@@ -61,7 +63,7 @@ namespace ZGuiLib
         }
         protected override void OnPaint(PaintEventArgs e)
         {
-            e.Graphics.FillRectangle(new SolidBrush(SystemColors.ButtonFace), this.ClientRectangle);
+            e.Graphics.FillRectangle(SystemBrushes.ButtonFace, this.ClientRectangle);
             for (int i = 0; i < Columns.Count; ++i)
                 Columns[i].OnPaint(e.Graphics, this.Font);
         }

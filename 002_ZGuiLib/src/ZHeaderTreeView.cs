@@ -55,9 +55,8 @@ namespace ZGuiLib
 
             _headerCtrl.Location = rect.Location;
             _headerCtrl.Size = new Size(rect.Width, _headerCtrl.Height);
-            // The tree view starts at y = header height, without the 2 px inset that the header
-            // gets.
-            _treeView.Location = new Point(rect.Left, _headerCtrl.Height);
+            // The tree view starts right below the header, inside the same 2 px inset.
+            _treeView.Location = new Point(rect.Left, rect.Top + _headerCtrl.Height);
             _treeView.Size = new Size(rect.Width, rect.Height - _headerCtrl.Height);
         }
         protected override void OnPaint(PaintEventArgs e)

@@ -149,9 +149,14 @@ namespace ZGuiLib
             if (!txtEdit.Visible && updateCnt < 1)
             {
                 uint v = 0;
-                // Parsed as hex. On failure TryParse leaves v at 0, so "zz" becomes "00". Values
-                // above 0xFF print wider: 0x1A3 gives "1A3". Size is always reported as 1.
-                uint.TryParse(txtEdit.Text, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out v);
+                // Parsed as hex; text that does not parse, such as "zz", leaves the cell as it was
+                // and reports nothing. Values above 0xFF print wider: 0x1A3 gives "1A3". Size is
+                // always reported as 1.
+                if (!uint.TryParse(txtEdit.Text, System.Globalization.NumberStyles.HexNumber, System.Globalization.CultureInfo.InvariantCulture, out v))
+                {
+                    Focus();
+                    return;
+                }
 
                 Invalidate();
                 
@@ -232,7 +237,7 @@ namespace ZGuiLib
                         brushFill = brush3;
                         e.Graphics.FillRectangle(brush3, rect);
                     }
-                    else if (node.KeyCell.Text != node.KeyCell.OldText)
+                    else if (node != null && node.KeyCell != null && node.KeyCell.Text != node.KeyCell.OldText)
                     {             
                         brushFill = Brushes.DarkBlue;
                         e.Graphics.FillRectangle(Brushes.DarkBlue, rect);
@@ -291,7 +296,7 @@ namespace ZGuiLib
 
                     if (e.Node.Nodes.Count > 0)
                     {
-                        e.Graphics.DrawRectangle(new Pen(Color.Black), rectPlus);
+                        e.Graphics.DrawRectangle(Pens.Black, rectPlus);
 
                         Rectangle rectInside = new Rectangle(rectPlus.Location, rectPlus.Size);
                         rectInside.Inflate(-3, -3);
@@ -433,6 +438,7 @@ namespace ZGuiLib
                 OnDrawNode(new DrawTreeNodeEventArgs(g, currentNode,
                     new Rectangle(new Point(0, currentNode.Bounds.Location.Y), new Size(this.Width - 4, currentNode.Bounds.Height)), (TreeNodeStates.Default)));
 
+                g.Dispose();
                 currentNode = null;
             }
         }
