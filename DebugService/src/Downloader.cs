@@ -17,13 +17,13 @@ namespace DebugService
         /// </summary>
         public bool DownLoad()
         {
-            FromDownLoadCode fromDownLad = new FromDownLoadCode();
-            fromDownLad.Text = Caption;
-            fromDownLad.CmdDownload = CmdDownload;
-            fromDownLad.DataCmdList = DataCmdList;
-            fromDownLad.ShowDialog();
-            fromDownLad.Dispose();
-            return fromDownLad.DownSuccess;
+            FromDownLoadCode form = new FromDownLoadCode();
+            form.Text = Caption;
+            form.CmdDownload = CmdDownload;
+            form.DataCmdList = DataCmdList;
+            form.ShowDialog();
+            form.Dispose();
+            return form.DownSuccess;
         }
     }
 }

@@ -285,7 +285,7 @@ namespace DebugService
             return ret;
         }
 
-        private void FormWait_Shown(object sender, EventArgs e)
+        private void FormDebugerAsmStepOut_Shown(object sender, EventArgs e)
         {
             DoOnStepOut();
         }
@@ -360,7 +360,7 @@ namespace DebugService
             this.Name = "FormDebugerAsmStepOut";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
             this.Text = "跳出过程";
-            this.Shown += new System.EventHandler(this.FormWait_Shown);
+            this.Shown += new System.EventHandler(this.FormDebugerAsmStepOut_Shown);
             this.ResumeLayout(false);
             this.PerformLayout();
         }

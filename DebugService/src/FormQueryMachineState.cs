@@ -5,7 +5,7 @@ namespace DebugService
 {
     partial class FormQueryMachineState : Form
     {
-        private const int PorecessBarMaxValue = 10;
+        private const int ProgressBarMaxValue = 10;
         private Timer queryTimer;
         private int count;
         public UsbCommand CmdQueryState { get; set; }
@@ -19,7 +19,7 @@ namespace DebugService
             InitializeComponent();
             count = 0;
             progressBar1.Minimum = 0;
-            progressBar1.Maximum = PorecessBarMaxValue;
+            progressBar1.Maximum = ProgressBarMaxValue;
             progressBar1.Step = 1;
             queryTimer = new Timer();
             queryTimer.Interval = 100;
@@ -38,7 +38,7 @@ namespace DebugService
             try
             {
                 // The bar cycles 1..9 then 0, so it shows activity, not progress.
-                progressBar1.Value = ++count % PorecessBarMaxValue;
+                progressBar1.Value = ++count % ProgressBarMaxValue;
                 CmdQueryState.SendForData();
                 if (CmdQueryState.ReadBuf[1] == 0x25 && CmdQueryState.ReadBuf[2] == 0xDA &&
                    CmdQueryState.ReadBuf[3] == 0x00 && CmdQueryState.ReadBuf[4] == 0x11)

@@ -381,9 +381,8 @@ namespace DebugService
         /// </summary>
         protected internal virtual uint GetPC()
         {
-            // This local hides the property; the property is only read here for logging and is not
-            // changed by this method.
-            uint CurrentPC = 0;
+            // The property is only read here for logging and is not changed by this method.
+            uint pc = 0;
             DebugServiceGlobal.DebugOutput(string.Format("GetCurrentPC:OLD PC AT:[{0:X4}]", this.CurrentPC));
             this.ramReader.stopReadNext = true;
             this.ramReader.stopReadData.Wait(200);
@@ -399,10 +398,10 @@ namespace DebugService
             this.CmdReadPC.Dat[7] = (byte)((this.PCAddrH >> 24) & 0xFF);
 
             this.CmdReadPC.SendForData();
-            CurrentPC = (uint)((this.CmdReadPC.ReadBuf[6] << 8) | this.CmdReadPC.ReadBuf[5]);
-            DebugServiceGlobal.DebugOutput(string.Format("NEW PC at:[{0:X4}]", CurrentPC));
+            pc = (uint)((this.CmdReadPC.ReadBuf[6] << 8) | this.CmdReadPC.ReadBuf[5]);
+            DebugServiceGlobal.DebugOutput(string.Format("NEW PC at:[{0:X4}]", pc));
             this.CmdAckOK.Send(false);
-            return CurrentPC;
+            return pc;
         }
         /// <summary>
         /// Returns -1 when the address is not in the listing table.

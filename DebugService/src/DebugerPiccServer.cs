@@ -20,7 +20,7 @@ namespace DebugService
     internal class LineItem
     {
         public string FilePath { get; set; }
-        public string FuncitonName { get; set; }
+        public string FunctionName { get; set; }
         /// <summary>
         /// One C line can compile to several ROM addresses, in the order they appear in the debug
         /// file.
@@ -129,20 +129,20 @@ namespace DebugService
         /// <param name="inputFile"></param>
         internal virtual void GenerateDebugFile(string inputFile)
         {
-            int isError = 0;
-            Process pl = new Process();
+            int exitCode = 0;
+            Process converter = new Process();
             // The converter is started by bare name, so it must be found in the working directory
             // or on PATH. It is given the .cof file next to inputFile, and a nonzero exit code
             // aborts.
-            pl.StartInfo.FileName = "coff.exe";
-            pl.StartInfo.Arguments = String.Format("\"{0}\"", Path.ChangeExtension(inputFile, ".cof"));
-            pl.StartInfo.UseShellExecute = false;
-            pl.StartInfo.CreateNoWindow = true;
-            pl.Start();
-            pl.WaitForExit();
-            isError = pl.ExitCode;
-            pl.Close();
-            if (isError != 0)
+            converter.StartInfo.FileName = "coff.exe";
+            converter.StartInfo.Arguments = String.Format("\"{0}\"", Path.ChangeExtension(inputFile, ".cof"));
+            converter.StartInfo.UseShellExecute = false;
+            converter.StartInfo.CreateNoWindow = true;
+            converter.Start();
+            converter.WaitForExit();
+            exitCode = converter.ExitCode;
+            converter.Close();
+            if (exitCode != 0)
             {
                 throw new Exception("Generate .d File CMD Run Error");
             }
@@ -158,8 +158,8 @@ namespace DebugService
             }
 
             //读取信息 然后保存 
-            FileStream fs1 = new FileStream(path, FileMode.Open, FileAccess.Read);
-            StreamReader sr1 = new StreamReader(fs1, Encoding.Default);
+            FileStream streamRead = new FileStream(path, FileMode.Open, FileAccess.Read);
+            StreamReader reader = new StreamReader(streamRead, Encoding.Default);
             // The records and the tables are replaced, so a second call, e.g. after a rebuild,
             // builds the tables from the new file alone.
             CodeLineList = new List<Tuple<int, UInt32, string, string>>();
@@ -167,11 +167,11 @@ namespace DebugService
             FunctionsDictionary = new Dictionary<string, FunctionItem>();
             CfileDictionary = new Dictionary<string, FileItem>();
 
-            string str;
-            while ((str = sr1.ReadLine()) != null)
+            string line;
+            while ((line = reader.ReadLine()) != null)
             {
                 //Line语句：c 行号 RomAddr 函数名 C文件所在路径 进入当前代码行的位置 是否需要设置断点
-                string[] codelines = str.Split(' ');
+                string[] codelines = line.Split(' ');
                 // Only records starting with "c" are used. A "c" line with fewer than five fields
                 // throws IndexOutOfRangeException.
                 if (codelines[0] == "c")
@@ -206,8 +206,8 @@ namespace DebugService
                 }
                
             }
-            sr1.Close();
-            fs1.Close();
+            reader.Close();
+            streamRead.Close();
 
             //           生成函数表：FunctionsDictionary  Key:FuncName
             //           生成文件表：CfileDictionary  Key:FilePath
@@ -237,7 +237,7 @@ namespace DebugService
                     LineItem lineItem = new LineItem();
                     lineItem.FilePath = CodeLineList[i].Item4;
                     lineItem.RomAddrList.Add(CodeLineList[i].Item2);
-                    lineItem.FuncitonName = CodeLineList[i].Item3;
+                    lineItem.FunctionName = CodeLineList[i].Item3;
                     fileItem.LinesDictionary.Add(CodeLineList[i].Item1, lineItem);
                     CfileDictionary.Add(CodeLineList[i].Item4, fileItem);
                 }
@@ -249,7 +249,7 @@ namespace DebugService
                         LineItem lineItem = new LineItem();
                         lineItem.FilePath = CodeLineList[i].Item4;
                         lineItem.RomAddrList.Add(CodeLineList[i].Item2);
-                        lineItem.FuncitonName = CodeLineList[i].Item3;
+                        lineItem.FunctionName = CodeLineList[i].Item3;
                         fileItem.LinesDictionary.Add(CodeLineList[i].Item1, lineItem);
                     }
                     else
@@ -269,13 +269,13 @@ namespace DebugService
                 return;
             }
             //读入所有变量至vars
-            FileStream fs2 = new FileStream(path, FileMode.Open, FileAccess.Read);
-            StreamReader sr2 = new StreamReader(fs2);
-            string str2;
+            FileStream streamRead = new FileStream(path, FileMode.Open, FileAccess.Read);
+            StreamReader reader = new StreamReader(streamRead);
+            string line;
 
-            while ((str2 = sr2.ReadLine()) != null)
+            while ((line = reader.ReadLine()) != null)
             {
-                string[] variables = str2.Split(' ');
+                string[] variables = line.Split(' ');
 
                 if (variables[0] == "v")
                 {
@@ -302,8 +302,8 @@ namespace DebugService
                 }
             }
 
-            sr2.Close();
-            fs2.Close();
+            reader.Close();
+            streamRead.Close();
             
         }
 
