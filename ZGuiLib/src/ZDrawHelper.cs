@@ -28,14 +28,14 @@ namespace ZGuiLib
         /// rectangle is outlined from 0 to 9. Light edges go top and left, dark edges bottom and
         /// right.
         /// </summary>
-        public static void Draw3DRectangle(Graphics g, Pen light, Pen drak, Rectangle objrc)
+        public static void Draw3DRectangle(Graphics g, Pen light, Pen dark, Rectangle objrc)
         {
             Rectangle rc = new Rectangle(objrc.Location, new Size(objrc.Width - 1, objrc.Height - 1));
             g.DrawLine(light, rc.Location, new Point(rc.Right, rc.Top));
             g.DrawLine(light, rc.Location, new Point(rc.Left, rc.Bottom));
 
-            g.DrawLine(drak, new Point(rc.Left, rc.Bottom), new Point(rc.Right, rc.Bottom));
-            g.DrawLine(drak, new Point(rc.Right, rc.Top), new Point(rc.Right, rc.Bottom));
+            g.DrawLine(dark, new Point(rc.Left, rc.Bottom), new Point(rc.Right, rc.Bottom));
+            g.DrawLine(dark, new Point(rc.Right, rc.Top), new Point(rc.Right, rc.Bottom));
         }
 
 

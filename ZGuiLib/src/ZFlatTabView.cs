@@ -103,8 +103,8 @@ namespace ZGuiLib
                 // bounds from the last paint.
                 for (int i = 0; i < TabPages.Count; ++i)
                 {
-                    string next = TabPages[i].Name;
-                    var size = g.MeasureString(next, Font);
+                    string name = TabPages[i].Name;
+                    var size = g.MeasureString(name, Font);
                     int len = (int)size.Width;
 
                     // The 30 px of padding covers both slanted sides (2 x Slope = 20) plus 10 px
@@ -149,7 +149,7 @@ namespace ZGuiLib
             }
         }
 
-        private void DrawTab(int index, Graphics g, bool s)
+        private void DrawTab(int index, Graphics g, bool selected)
         {
             SolidBrush brush = null;
 
@@ -157,7 +157,7 @@ namespace ZGuiLib
 
             var rect = tab.HeaderBounds;
 
-            if (s)
+            if (selected)
             {
                 brush = new SolidBrush(Color.White);
             }
@@ -187,7 +187,7 @@ namespace ZGuiLib
 
             Font fnt = null;
 
-            if (s)
+            if (selected)
             {
                 fnt = new Font(Font.FontFamily, Font.Size, FontStyle.Bold);
             }
@@ -201,7 +201,7 @@ namespace ZGuiLib
             brush.Dispose();
             path.Dispose();
             sfstr.Dispose();
-            if (s)
+            if (selected)
             {
                 fnt.Dispose();
             }

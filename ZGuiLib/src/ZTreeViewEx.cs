@@ -58,14 +58,14 @@ namespace ZGuiLib
             set;
         }
 
-        SolidBrush brush1 = new SolidBrush(Color.FromArgb(209, 232, 255));
-        Pen pen1 = new Pen(Color.FromArgb(102, 167, 232), 1f);
+        SolidBrush selectedBrush = new SolidBrush(Color.FromArgb(209, 232, 255));
+        Pen selectedPen = new Pen(Color.FromArgb(102, 167, 232), 1f);
 
-        SolidBrush brush2 = new SolidBrush(Color.FromArgb(247, 247, 247));
-        Pen pen2 = new Pen(Color.FromArgb(222, 222, 222), 1f);
+        SolidBrush inactiveSelectedBrush = new SolidBrush(Color.FromArgb(247, 247, 247));
+        Pen inactiveSelectedPen = new Pen(Color.FromArgb(222, 222, 222), 1f);
 
-        SolidBrush brush3 = new SolidBrush(Color.FromArgb(229, 243, 251));
-        Pen pen3 = new Pen(Color.FromArgb(112, 192, 231), 1f);
+        SolidBrush hotBrush = new SolidBrush(Color.FromArgb(229, 243, 251));
+        Pen hotPen = new Pen(Color.FromArgb(112, 192, 231), 1f);
 
         public Pen _penLine = new Pen(Color.Black);
 
@@ -165,16 +165,16 @@ namespace ZGuiLib
                 {
                     node.KeyCell.Text = string.Format("{0:X2}", v);
 
-                    EventArgsValueChanged e1 = new EventArgsValueChanged();
-                    e1.Addr = node.Addr;
-                    e1.Value = v;
-                    e1.Size = 1;
+                    EventArgsValueChanged eventArgs = new EventArgsValueChanged();
+                    eventArgs.Addr = node.Addr;
+                    eventArgs.Value = v;
+                    eventArgs.Size = 1;
 
                     updateCnt++;
 
                     if (OnValueChanged != null)
                     {
-                        OnValueChanged(this, e1);
+                        OnValueChanged(this, eventArgs);
                     }
                 }
 
@@ -221,21 +221,21 @@ namespace ZGuiLib
                         // draw selection rectangle
                         if (Focused)
                         {
-                            brushFill = brush1;
-                            e.Graphics.FillRectangle(brush1, rect);
+                            brushFill = selectedBrush;
+                            e.Graphics.FillRectangle(selectedBrush, rect);
                         }
                         else
                         {
                             // draw selection rectangle
-                            brushFill = brush2;
-                            e.Graphics.FillRectangle(brush2, rect);
+                            brushFill = inactiveSelectedBrush;
+                            e.Graphics.FillRectangle(inactiveSelectedBrush, rect);
                         }
                     }
                     else if ((e.State & TreeNodeStates.Hot) != 0 && e.Node.Text != "")
                     {
                         // draw hover rectangle
-                        brushFill = brush3;
-                        e.Graphics.FillRectangle(brush3, rect);
+                        brushFill = hotBrush;
+                        e.Graphics.FillRectangle(hotBrush, rect);
                     }
                     else if (node != null && node.KeyCell != null && node.KeyCell.Text != node.KeyCell.OldText)
                     {             
@@ -341,9 +341,9 @@ namespace ZGuiLib
 
                 }
             }
-            catch (System.Exception e1)
+            catch (System.Exception ex)
             {
-                System.Console.WriteLine(string.Format("ZGuiLib.ZTreeViewEx.OnDrawNode catch Exception:{0}", e1.Message));
+                System.Console.WriteLine(string.Format("ZGuiLib.ZTreeViewEx.OnDrawNode catch Exception:{0}", ex.Message));
             }
         }
 
@@ -473,7 +473,7 @@ namespace ZGuiLib
                 return;
             }
 
-            var node1= node as ZTreeNodeEx;
+            var nodeEx= node as ZTreeNodeEx;
 
             // The first 20 px left of the text do not select on a double-click.
             Rectangle rect = new Rectangle(new Point(node.Bounds.Location.X+20, node.Bounds.Location.Y), new Size(this.Width-20, node.Bounds.Height));
@@ -484,9 +484,9 @@ namespace ZGuiLib
             
             // Only KeyCell on a node that is not ReadOnly opens the editor. Bounds come from the
             // last draw.
-            if (node1 != null && node1.KeyCell != null && node1.KeyCell.Bounds.Contains(e.Location) && !node1.ReadOnly)
+            if (nodeEx != null && nodeEx.KeyCell != null && nodeEx.KeyCell.Bounds.Contains(e.Location) && !nodeEx.ReadOnly)
             {
-                ShowEdit(node1.KeyCell.Bounds, node1.KeyCell.Text);
+                ShowEdit(nodeEx.KeyCell.Bounds, nodeEx.KeyCell.Text);
             }
         }
 

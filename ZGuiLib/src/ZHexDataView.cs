@@ -403,24 +403,24 @@ namespace ZGuiLib
                 this.Data[(int)this.AddrMap[ZHexDataCell.CellSelectedInfo.CurSelCell.Addr]] = newData;
                 this.Invalidate();
 
-                EventArgsValueChanged e1 = new EventArgsValueChanged();
-                e1.Addr = (uint)ZHexDataCell.CellSelectedInfo.CurSelCell.Addr;
-                e1.Value = newData;
+                EventArgsValueChanged eventArgs = new EventArgsValueChanged();
+                eventArgs.Addr = (uint)ZHexDataCell.CellSelectedInfo.CurSelCell.Addr;
+                eventArgs.Value = newData;
                 // Size is the unit width in bytes: 1 for DTByte, 2 for DTWord, 4 for DTDowrd. Any
                 // other DataType reports 1.
-                e1.Size = 1;
+                eventArgs.Size = 1;
                 if(this.DataType == DataType.DTWord)
                 {
-                    e1.Size = 2;
+                    eventArgs.Size = 2;
                 }
                 else if(this.DataType == DataType.DTDowrd)
                 {
-                    e1.Size = 4;
+                    eventArgs.Size = 4;
                 }
                 // Incremented before raising the event so that a handler which changes focus or
                 // visibility cannot re-enter this block and commit again.
                 updateCnt++;
-                OnValueChanged?.Invoke(this, e1);
+                OnValueChanged?.Invoke(this, eventArgs);
                 this.Focus();
             }
         }
@@ -513,7 +513,7 @@ namespace ZGuiLib
         int firstVisibleLine;
         int firstVisibleAddr;
         int firstVisibleColumn;
-        int LastVisibleColumn;
+        int lastVisibleColumn;
 
         /// <summary>
         /// Rebuilds every visible line from the scroll positions. It runs on every scroll, resize,
@@ -538,21 +538,21 @@ namespace ZGuiLib
                     ZHexDataCell.CellSelectedInfo.CurSelCell.Selected = false;
                 }
 
-                int vertSrcWidth = 0;
-                int horSrcHeight = 0;
+                int vertScrollWidth = 0;
+                int horScrollHeight = 0;
                 if (_vScrollBar.Visible)
                 {
-                    vertSrcWidth = _vScrollBar.Width;
+                    vertScrollWidth = _vScrollBar.Width;
                 }
                 if (_hScrollBar.Visible)
                 {
-                    horSrcHeight = _hScrollBar.Height;
+                    horScrollHeight = _hScrollBar.Height;
                 }
                 _rcClient = ClientRectangle;
                 // Moving the client origin left by the horizontal scroll value is what scrolls the
                 // content horizontally.
                 _rcClient = new Rectangle(new Point(_rcClient.Location.X - _hScrollBar.Value,  _rcClient.Location.Y),
-                    new Size(_rcClient.Width - vertSrcWidth, _rcClient.Height - horSrcHeight));
+                    new Size(_rcClient.Width - vertScrollWidth, _rcClient.Height - horScrollHeight));
                 _rcClient.Inflate(-2, -2);
                 if (_rcClient.Width < 0 || _rcClient.Height < 0)
                 {
@@ -592,10 +592,10 @@ namespace ZGuiLib
                 // Lines count from AddrOffset, and a partial last line adds one. For example,
                 // 65535 - 0 = 65535 with 16 per line gives 4095 full lines plus 1 partial line, so
                 // 4096 lines.
-                int totalDataLenth = Data.Length - this.AddrOffset;
-                int _lineCount = totalDataLenth / _datCountPerLine;
-                int byteLeftCount = totalDataLenth % _datCountPerLine;
-                LineCount = _lineCount;
+                int totalDataLength = Data.Length - this.AddrOffset;
+                int lineCount = totalDataLength / _datCountPerLine;
+                int byteLeftCount = totalDataLength % _datCountPerLine;
+                LineCount = lineCount;
                 if (byteLeftCount > 0)
                 {
                     this.LineCount++;
@@ -688,7 +688,7 @@ namespace ZGuiLib
                 // These first and last fully visible columns decide when the Left and Right keys
                 // scroll horizontally.
                 firstVisibleColumn = (int)((_hScrollBar.Value - addrWidth) / (_charSize.Width * cellColumn)) + 1;
-                LastVisibleColumn = System.Math.Min(this.DatCountPerLine,
+                lastVisibleColumn = System.Math.Min(this.DatCountPerLine,
                     (int)(firstVisibleColumn + (_rcClient.Width) / (_charSize.Width * cellColumn))) - 1;
             }
             catch (Exception e)
@@ -700,16 +700,16 @@ namespace ZGuiLib
 
         protected override void OnMouseWheel(MouseEventArgs e)
         {
-            int horSrcHeight = 0;
+            int horScrollHeight = 0;
             if (_hScrollBar.Visible)
             {
-                horSrcHeight = _hScrollBar.Height;
+                horScrollHeight = _hScrollBar.Height;
             }
             if (e.Delta < 0)
             {
                 // The wheel scrolls 3 lines per notch and clamps so that the bottom of the view
                 // does not pass Maximum.
-                int curBottom = _vScrollBar.Value + ClientRectangle.Height - horSrcHeight;
+                int curBottom = _vScrollBar.Value + ClientRectangle.Height - horScrollHeight;
                 if (curBottom + (int)(3 * LineHeight) < _vScrollBar.Maximum)
                 {
                     _vScrollBar.Value += (int)(3 * LineHeight);
@@ -841,8 +841,8 @@ namespace ZGuiLib
         protected override void OnKeyDown(KeyEventArgs e)
         {
             base.OnKeyDown(e);
-            ZHexDataCell tCurCell = ZHexDataCell.CellSelectedInfo.CurSelCell;
-            if (tCurCell == null)
+            ZHexDataCell curCell = ZHexDataCell.CellSelectedInfo.CurSelCell;
+            if (curCell == null)
             {
                 return;
             }
@@ -863,7 +863,7 @@ namespace ZGuiLib
                 {
                     // Movement stays within the current line, so Left at column 0 does not wrap to
                     // the previous line.
-                    ZHexDataCell nextCell = tCurCell.DataLine.Cells[(ZHexDataCell.CellSelectedInfo.Column - 1)];
+                    ZHexDataCell nextCell = curCell.DataLine.Cells[(ZHexDataCell.CellSelectedInfo.Column - 1)];
                     nextCell.Selected = true;
                     ZHexDataCell.CellSelectedInfo.CurSelCell = nextCell;
                     ZHexDataCell.CellSelectedInfo.Column = ZHexDataCell.CellSelectedInfo.Column - 1;
@@ -871,17 +871,17 @@ namespace ZGuiLib
             }
             else if (e.KeyData == Keys.Right)
             {
-                if (ZHexDataCell.CellSelectedInfo.Column >= LastVisibleColumn)
+                if (ZHexDataCell.CellSelectedInfo.Column >= lastVisibleColumn)
                 {
                     if (_hScrollBar.Value < _hScrollBar.Maximum - ClientRectangle.Width)
                     {
                         _hScrollBar.Value = System.Math.Min(_hScrollBar.Maximum, (int)(_hScrollBar.Value + _charSize.Width * (dataColumn * 3)));
                     }
                 }
-                ZHexDataLine tCurLine = _visibleDataLines[ZHexDataCell.CellSelectedInfo.Row];
-                if (ZHexDataCell.CellSelectedInfo.Column < tCurLine.DataCount - 1)
+                ZHexDataLine curLine = _visibleDataLines[ZHexDataCell.CellSelectedInfo.Row];
+                if (ZHexDataCell.CellSelectedInfo.Column < curLine.DataCount - 1)
                 {
-                    ZHexDataCell nextCell = tCurCell.DataLine.Cells[(ZHexDataCell.CellSelectedInfo.Column + 1)];
+                    ZHexDataCell nextCell = curCell.DataLine.Cells[(ZHexDataCell.CellSelectedInfo.Column + 1)];
                     nextCell.Selected = true;
                     ZHexDataCell.CellSelectedInfo.CurSelCell = nextCell;
                     ZHexDataCell.CellSelectedInfo.Column = ZHexDataCell.CellSelectedInfo.Column + 1;
@@ -894,12 +894,12 @@ namespace ZGuiLib
                 // lines and keeps the selection on the saved address.
                 if (ZHexDataCell.CellSelectedInfo.Row >= this.curVisibleLineCount - 1)
                 {
-                    int horSrcHeight = 0;
+                    int horScrollHeight = 0;
                     if (_hScrollBar.Visible)
                     {
-                        horSrcHeight = _hScrollBar.Height;
+                        horScrollHeight = _hScrollBar.Height;
                     }
-                    int curBottom = _vScrollBar.Value + ClientRectangle.Height - horSrcHeight;
+                    int curBottom = _vScrollBar.Value + ClientRectangle.Height - horScrollHeight;
                     if (curBottom + (int)(1 * LineHeight) < _vScrollBar.Maximum)
                     {
                         _vScrollBar.Value += (int)(1 * LineHeight);
