@@ -141,7 +141,7 @@ namespace DebugService
             if (readDataThread.Join(1000) == false)
             {
                 readDataThread.Abort();
-                DebugServiceGlobal.ErrorOutput(Name + ":" + string.Format("ReadData thread exit failed,will exit by force"));
+                DebugServiceGlobal.ErrorOutput(Name + ":" + "ReadData thread exit failed,will exit by force");
                 readDataThreadStop = true;
                 startReadData.Set();
                 readDataThread.Join();
@@ -180,7 +180,7 @@ namespace DebugService
 
                     for (int i = 0; i < data.ReadDataCommandList.Count; i++)
                     {
-                        DebugServiceGlobal.InfoOutput(data.Name + ":" + string.Format(string.Format("Read Data:Package:{0} {1}", i, data.ReadDataCommandList[i].ExtraDat.ToString())));
+                        DebugServiceGlobal.InfoOutput(data.Name + ":" + string.Format("Read Data:Package:{0} {1}", i, data.ReadDataCommandList[i].ExtraDat.ToString()));
                         data.ReadDataCommandList[i].SendForData();
                         // Each data reply is acknowledged OK before the next packet is sent.
                         data.CmdAckOK.Send(false);

@@ -281,7 +281,7 @@ namespace DebugService
                 retryTimes++;
                 if (retryTimes > 10)
                 {
-                    MessageBox.Show(string.Format("仿真器运行异常，请检查程序或仿真器设备"), "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    MessageBox.Show("仿真器运行异常，请检查程序或仿真器设备", "Info", MessageBoxButtons.OK, MessageBoxIcon.Information);
                     return;
                 }
             }
@@ -321,7 +321,7 @@ namespace DebugService
         }
         public virtual void OnSetBreakpoint()
         {
-            DebugServiceGlobal.DebugOutput(string.Format("SetBreakpoint:"));
+            DebugServiceGlobal.DebugOutput("SetBreakpoint:");
             this.ramReader.stopReadNext = true;
             this.ramReader.stopReadData.Wait(200);
             DebugServiceGlobal.DebugOutput("stopReadData");

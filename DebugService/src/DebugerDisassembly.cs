@@ -204,7 +204,7 @@ namespace DebugService
         /// 
         public virtual void OnStartDebug()
         {
-            DebugServiceGlobal.DebugOutput(String.Format("DebugerDisassembly:OnStartDebug:"));
+            DebugServiceGlobal.DebugOutput("DebugerDisassembly:OnStartDebug:");
          
             //添加Addr到line表里
             for (int i = 0; i < MachCodes.Length; i++)
@@ -341,7 +341,7 @@ namespace DebugService
                 }
                 if(lineItem == null)
                 {
-                    DebugServiceGlobal.DebugOutput(String.Format("OnStepIn:lineItem is null"));
+                    DebugServiceGlobal.DebugOutput("OnStepIn:lineItem is null");
                     // Returning here skips UpdateValue, so the RAM reader stays paused after this
                     // path.
                     return;
@@ -383,7 +383,7 @@ namespace DebugService
 
             // CurrentPC indexes MachCodes directly, so a PC at or beyond MachCodes.Length throws
             // here.
-            UInt32 code = MachCodes[(int)CurrentPC];
+            UInt32 code = MachCodes[CurrentPC];
 
             //if it is a cal inst
             bool isCallInst = false;
@@ -439,7 +439,7 @@ namespace DebugService
                     }
                     if (lineItem == null)
                     {
-                        DebugServiceGlobal.DebugOutput(String.Format("OnStepOver:lineItem is null"));
+                        DebugServiceGlobal.DebugOutput("OnStepOver:lineItem is null");
                         // As in step in, this early return leaves the RAM reader paused.
                         return;
                     }
@@ -567,7 +567,7 @@ namespace DebugService
                 }
             }
 
-            //Step3:switch to next read data mode
+            //switch to next read data mode
             ramReader.stopReadNext = false;
             // Clearing stopReadNext before signalling startReadData lets the reader resume its
             // loop instead of stopping again at once.
@@ -624,7 +624,7 @@ namespace DebugService
         /// </summary>
         public virtual void OnSetBreakpoint()
         {
-            DebugServiceGlobal.DebugOutput(String.Format("SetBreakpoint:"));
+            DebugServiceGlobal.DebugOutput("SetBreakpoint:");
 
             // The RAM reader is paused before the command and not resumed here, so the caller must
             // resume it.
@@ -736,7 +736,7 @@ namespace DebugService
         ///SN8C的仿真过程
         public override void OnStartDebug()
         {
-            DebugServiceGlobal.DebugOutput(String.Format("DebugerDisassemblySn8c:OnStartDebug:"));
+            DebugServiceGlobal.DebugOutput("DebugerDisassemblySn8c:OnStartDebug:");
         
 
             DebugAsmServerSn8c dServer = new DebugAsmServerSn8c();

@@ -389,7 +389,7 @@ namespace DebugService
                 errCnt++;
                 if (errCnt > 10)
                 {
-                    MessageBox.Show(string.Format("仿真器运行异常，请检查程序或仿真器设备"), "Info", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
+                    MessageBox.Show("仿真器运行异常，请检查程序或仿真器设备", "Info", MessageBoxButtons.OK, MessageBoxIcon.Asterisk);
                     return;
                 }
             }
@@ -430,7 +430,7 @@ namespace DebugService
         }
         public virtual void OnSetBreakpoint()
         {
-            DebugServiceGlobal.DebugOutput(string.Format("SetBreakpoint:"));
+            DebugServiceGlobal.DebugOutput("SetBreakpoint:");
 
             ramReader.stopReadNext = true;
             ramReader.stopReadData.Wait(200);

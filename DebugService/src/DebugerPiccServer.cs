@@ -47,7 +47,7 @@ namespace DebugService
         {
             StringBuilder sb = new StringBuilder();
             sb.AppendFormat("Func:{0} At File :{1}\n", FuncName,FilePath);
-            sb.AppendFormat("Used Rom:");
+            sb.Append("Used Rom:");
             for (int j = 0; j < RomAddrList.Count; j++)
             {
                 sb.AppendFormat("{0:X4} ",RomAddrList[j]);

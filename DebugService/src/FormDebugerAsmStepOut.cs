@@ -92,8 +92,7 @@ namespace DebugService
 
         /// <summary>
         /// Also ends when a handler reports Stop, or when the PC reaches the reset address or goes
-        /// beyond MaxRomSize. MachCodes is indexed by the PC cast to int, so the PC must lie inside
-        /// that table.
+        /// beyond MaxRomSize. MachCodes is indexed by the PC, so the PC must lie inside that table.
         /// </summary>
         void OnStepOut()
         {
@@ -102,7 +101,7 @@ namespace DebugService
             {
                 // 检查当前行是否是CALL 或者 RET 指令
 
-                uint code = Debuger.MachCodes[(int)Debuger.CurrentPC];
+                uint code = Debuger.MachCodes[Debuger.CurrentPC];
 
                 bool isCall = false;
                 bool isRet = false;
@@ -205,7 +204,7 @@ namespace DebugService
                 }
                 else if (isRet == true)
                 {
-                    DebugServiceGlobal.DebugOutput(string.Format("Find Reset Inst"));
+                    DebugServiceGlobal.DebugOutput("Find Reset Inst");
                     // The return itself is executed by one step, so the PC read next is the
                     // caller's address.
                     Debuger.CmdStep.SendForAck();
@@ -231,7 +230,7 @@ namespace DebugService
                 // step-out is abandoned.
                 if (Debuger.CurrentPC == Debuger.ResetAddr || Debuger.CurrentPC > Debuger.MaxRomSize)
                 {
-                    MessageBox.Show(string.Format("程序运行到了复位地址处，跳出过程失败"), "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                    MessageBox.Show("程序运行到了复位地址处，跳出过程失败", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     break;
                 }
 

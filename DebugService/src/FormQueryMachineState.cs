@@ -40,8 +40,8 @@ namespace DebugService
                 // The bar cycles 1..9 then 0, so it shows activity, not progress.
                 progressBar1.Value = ++count % ProgressBarMaxValue;
                 CmdQueryState.SendForData();
-                if (CmdQueryState.ReadBuf[1] == 0x25 && CmdQueryState.ReadBuf[2] == 0xDA &&
-                   CmdQueryState.ReadBuf[3] == 0x00 && CmdQueryState.ReadBuf[4] == 0x11)
+                if (CmdQueryState.ReadBuf[1] == UsbCommand.PKG_S_HEADER0 && CmdQueryState.ReadBuf[2] == UsbCommand.PKG_S_HEADER1 &&
+                   CmdQueryState.ReadBuf[3] == UsbCommand.CMD_S_ID_PKG_TYPE_QUERY_STOP && CmdQueryState.ReadBuf[4] == UsbCommand.CMD_S_ID_ACK_QUERY_STOP)
                 {
                     CmdAckOK.Send(false);
                     var stateArgs = new ProcessorStateEventArgs();

@@ -106,7 +106,7 @@ namespace DebugService
         /// <summary>
         /// One buffer, reused and overwritten by every reply.
         /// </summary>
-        byte[] _readBuf = new byte[65];
+        byte[] _readBuf = new byte[UsbHID.USB_BUF_SIZE];
 
         public UsbCommand()
         {
@@ -179,7 +179,7 @@ namespace DebugService
             try
             {
                 muxSend.WaitOne();
-                byte[] data = new byte[65];
+                byte[] data = new byte[UsbHID.USB_BUF_SIZE];
                 data[0] = 0;
                 data[1] = Header0;
                 data[2] = Header1;
@@ -212,7 +212,7 @@ namespace DebugService
             try
             {
                 muxSend.WaitOne();
-                byte[] data = new byte[65];
+                byte[] data = new byte[UsbHID.USB_BUF_SIZE];
                 data[0] = 0;
                 data[1] = Header0;
                 data[2] = Header1;
@@ -245,7 +245,7 @@ namespace DebugService
             try
             {
                 muxSend.WaitOne();
-                byte[] data = new byte[65];
+                byte[] data = new byte[UsbHID.USB_BUF_SIZE];
                 data[0] = 0;
                 data[1] = Header0;
                 data[2] = Header1;

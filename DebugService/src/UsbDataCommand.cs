@@ -66,7 +66,7 @@ namespace DebugService
             try
             {
                 muxSend.WaitOne();
-                byte[] data = new byte[65];
+                byte[] data = new byte[UsbHID.USB_BUF_SIZE];
                 data[0] = 0;
                 data[1] = Header0;
                 data[2] = Header1;
@@ -100,7 +100,7 @@ namespace DebugService
             try
             {
                 muxSend.WaitOne();
-                byte[] data = new byte[65];
+                byte[] data = new byte[UsbHID.USB_BUF_SIZE];
                 data[0] = 0;
                 data[1] = Header0;
                 data[2] = Header1;
@@ -130,7 +130,7 @@ namespace DebugService
             try
             {
                 muxSend.WaitOne();
-                byte[] data = new byte[65];
+                byte[] data = new byte[UsbHID.USB_BUF_SIZE];
                 data[0] = 0;
                 data[1] = Header0;
                 data[2] = Header1;

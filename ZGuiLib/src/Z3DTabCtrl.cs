@@ -134,7 +134,7 @@ namespace ZGuiLib
                 rect.Offset(0, 1);
 
                 if (page.Img == null)
-                    g.DrawString(page.Text, Font, Brushes.Black, (RectangleF)rect, format);
+                    g.DrawString(page.Text, Font, Brushes.Black, rect, format);
                 else
                 {
                     // Icons are drawn in a 16x16 box 4 px in from the left edge. The text
@@ -148,9 +148,9 @@ namespace ZGuiLib
                     rc2.Offset(12, 0);
                     GraphicsUnit unit = GraphicsUnit.Pixel;
                     g.DrawImage(page.Img,
-                          (RectangleF)rc1,
+                          rc1,
                         page.Img.GetBounds(ref unit), GraphicsUnit.Pixel);
-                    g.DrawString(page.Text, Font, Brushes.Black, (RectangleF)rc2, format);
+                    g.DrawString(page.Text, Font, Brushes.Black, rc2, format);
                 }
             }
             else
@@ -177,7 +177,7 @@ namespace ZGuiLib
                 if (page.Img == null)
                 {
                     rc1 = rect;
-                    g.DrawString(page.Text, Font, Brushes.Black, (RectangleF)rc1, format);
+                    g.DrawString(page.Text, Font, Brushes.Black, rc1, format);
                 }
                 else
                 {
@@ -187,8 +187,8 @@ namespace ZGuiLib
                     rc2.Inflate(-NavigationButtonWidth, 0);
                     rc2.Offset(12, 0);
                     GraphicsUnit unit = GraphicsUnit.Pixel;
-                    g.DrawImage(page.Img, (RectangleF)rc1, page.Img.GetBounds(ref unit), GraphicsUnit.Pixel);
-                    g.DrawString(page.Text, Font, Brushes.Black, (RectangleF)rc2, format);
+                    g.DrawImage(page.Img, rc1, page.Img.GetBounds(ref unit), GraphicsUnit.Pixel);
+                    g.DrawString(page.Text, Font, Brushes.Black, rc2, format);
                 }
             }
         }

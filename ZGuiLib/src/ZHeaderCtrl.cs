@@ -38,7 +38,7 @@ namespace ZGuiLib
                 ZDrawHelper.Draw3DRectangle(g, ZDrawHelper.PenDrak, ZDrawHelper.PenLight, rect);
                 rect.Inflate(-1, -1);
                 rect.Offset(1, 1);
-                g.DrawString(Text, headerFont, Brushes.Black, (RectangleF)rect);
+                g.DrawString(Text, headerFont, Brushes.Black, rect);
             }
             else
             {
@@ -47,7 +47,7 @@ namespace ZGuiLib
                 rect.Inflate(-1, -1);
                 ZDrawHelper.Draw3DRectangle(g, ZDrawHelper.PenLight, ZDrawHelper.PenDrak, rect);
                 rect.Inflate(-1, -1);
-                g.DrawString(Text, headerFont, Brushes.Black, (RectangleF)rect);
+                g.DrawString(Text, headerFont, Brushes.Black, rect);
             }
             headerFont.Dispose();
         }

@@ -48,8 +48,8 @@ namespace ZGuiLib
             }
             // Data and OldData are indexed through AddrMap, while DataMask is indexed by the
             // display index directly.
-            uint newData = this.DataLine.HexView.Data[(int)this.DataLine.HexView.AddrMap[Addr]];
-            uint oldData = this.DataLine.HexView.OldData[(int)this.DataLine.HexView.AddrMap[Addr]];
+            uint newData = this.DataLine.HexView.Data[this.DataLine.HexView.AddrMap[Addr]];
+            uint oldData = this.DataLine.HexView.OldData[this.DataLine.HexView.AddrMap[Addr]];
             // A cell is red only when its value differs from the snapshot and its mask is
             // non-zero. Masked cells never highlight.
             if (newData != oldData && this.DataLine.HexView.DataMask[Addr] != 0)
@@ -174,7 +174,7 @@ namespace ZGuiLib
                     {
                         break;
                     }
-                    byte d = (byte)HexView.Data[(int)HexView.AddrMap[dataAddr]];
+                    byte d = (byte)HexView.Data[HexView.AddrMap[dataAddr]];
                     // A space is shown as "." like non-printables, so blank padding cannot be
                     // confused with data. Other bytes from 0x21 to 0x7E are shown as themselves.
                     if(d == 0x20)
@@ -400,7 +400,7 @@ namespace ZGuiLib
                 }
 
                 // The value is written through AddrMap, where painting reads it.
-                this.Data[(int)this.AddrMap[ZHexDataCell.CellSelectedInfo.CurSelCell.Addr]] = newData;
+                this.Data[this.AddrMap[ZHexDataCell.CellSelectedInfo.CurSelCell.Addr]] = newData;
                 this.Invalidate();
 
                 EventArgsValueChanged eventArgs = new EventArgsValueChanged();
@@ -829,7 +829,7 @@ namespace ZGuiLib
             this.txtEdit.Location = rc.Location;
             this.txtEdit.Size = rc.Size;
             // X2 is a minimum width, so word and dword values still appear in full.
-            this.txtEdit.Text = string.Format("{0:X2}", Data[(int)AddrMap[curCell.Addr]]);
+            this.txtEdit.Text = string.Format("{0:X2}", Data[AddrMap[curCell.Addr]]);
             this.txtEdit.SelectAll();
             this.txtEdit.Show();
             this.txtEdit.Focus();
@@ -900,9 +900,9 @@ namespace ZGuiLib
                         horScrollHeight = _hScrollBar.Height;
                     }
                     int curBottom = _vScrollBar.Value + ClientRectangle.Height - horScrollHeight;
-                    if (curBottom + (int)(1 * LineHeight) < _vScrollBar.Maximum)
+                    if (curBottom + (int)LineHeight < _vScrollBar.Maximum)
                     {
-                        _vScrollBar.Value += (int)(1 * LineHeight);
+                        _vScrollBar.Value += (int)LineHeight;
                     }
                     else
                     {
@@ -939,9 +939,9 @@ namespace ZGuiLib
             {
                 if (ZHexDataCell.CellSelectedInfo.Row <= 0)
                 {
-                    if (_vScrollBar.Value - (int)(1 * LineHeight) > _vScrollBar.Minimum)
+                    if (_vScrollBar.Value - (int)LineHeight > _vScrollBar.Minimum)
                     {
-                        _vScrollBar.Value -= (int)(1 * LineHeight);
+                        _vScrollBar.Value -= (int)LineHeight;
                     }
                     else
                     {
