@@ -161,7 +161,7 @@ namespace ZGuiLib
             Invalidate();
         }
 
-        int row = 0;
+        int rowCount = 0;
 
         protected override void OnPaint(PaintEventArgs e)
         {
@@ -182,7 +182,7 @@ namespace ZGuiLib
                 // The clip keeps address labels from drawing over the header row once they have
                 // been scrolled up.
                 Rectangle clipRect = new Rectangle(new Point(rect.Left, rect.Top + HeaderHeight),
-                    new Size(AddrAreaWidth, HeaderHeight*row));
+                    new Size(AddrAreaWidth, HeaderHeight*rowCount));
                 graphics.SetClip(clipRect);
                 // The labels start a full HeaderHeight lower, by the Offset below, but step by
                 // CellHeight; the two only line up with the data rows when HeaderHeight equals
@@ -190,7 +190,7 @@ namespace ZGuiLib
                 dirtyRect = new Rectangle(new Point(rect.Left, rect.Top - _vScrollBar.Value),
                     new Size(AddrAreaWidth, HeaderHeight));
                 dirtyRect.Offset(0, HeaderHeight);
-                for (int i = 0; i < row; ++i)
+                for (int i = 0; i < rowCount; ++i)
                 {
                     graphics.FillRectangle(Brushes.LightGray, dirtyRect);
                     ZDrawHelper.DrawRectRaised2(graphics, dirtyRect);
@@ -212,14 +212,14 @@ namespace ZGuiLib
                 }
 
                 clipRect = new Rectangle(new Point(rect.Left + AddrAreaWidth, rect.Top + HeaderHeight),
-                    new Size(HeaderWidth * Column + 1, row*CellHeight + 1));
+                    new Size(HeaderWidth * Column + 1, rowCount*CellHeight + 1));
                 graphics.SetClip(clipRect);
                 dirtyRect = new Rectangle(new Point(rect.Left + AddrAreaWidth - _hScrollBar.Value, rect.Top + HeaderHeight - _vScrollBar.Value),
                     new Size(HeaderWidth, CellHeight));
 
                 Rectangle lineRect = dirtyRect;
                 int idx = 0;
-                for (int r = 0; r < row; ++r)
+                for (int r = 0; r < rowCount; ++r)
                 {
                     for (int c = 0; c < Column; ++c)
                     {
@@ -271,10 +271,10 @@ namespace ZGuiLib
                 // This is a ceiling division: 130 values with 8 columns gives 16 full rows plus 1,
                 // so 17 rows, and the last row is only partly filled. Column 0 throws, and the
                 // catch below logs it.
-                row = Data.Length/Column;
+                rowCount = Data.Length/Column;
                 if (Data.Length%Column > 0)
                 {
-                    row += 1;
+                    rowCount += 1;
                 }
                 if (ClientRectangle.Width > AddrAreaWidth + Column*HeaderWidth + _vScrollBar.Width)
                 {
@@ -286,7 +286,7 @@ namespace ZGuiLib
                     _hScrollBar.Visible = true;
                 }
 
-                if (ClientRectangle.Height > HeaderHeight + row*CellHeight + _hScrollBar.Height)
+                if (ClientRectangle.Height > HeaderHeight + rowCount*CellHeight + _hScrollBar.Height)
                 {
                     _vScrollBar.Visible = false;
                     _vScrollBar.Value = 0;
@@ -307,7 +307,7 @@ namespace ZGuiLib
                 _vScrollBar.LargeChange = Math.Max(0,ClientRectangle.Height - HeaderHeight - hOffset);
                 // Maximum is the full content height in pixels, and the scroll value is the pixel
                 // offset that OnPaint subtracts from each row.
-                _vScrollBar.Maximum = row*CellHeight;
+                _vScrollBar.Maximum = rowCount*CellHeight;
 
                 int vOffset = 0;
                 if (_vScrollBar.Visible)
@@ -430,7 +430,7 @@ namespace ZGuiLib
                 ckRow = (e.Location.Y + _vScrollBar.Value - HeaderHeight)/CellHeight;
                 // Only the upper bounds need checking, because a point inside r always gives a
                 // column and row of at least 0.
-                if (ckCol < Column&&ckRow < row)
+                if (ckCol < Column&&ckRow < rowCount)
                 {
                     int idx = ckCol + ckRow*Column;
                     // Cells of the last row past the end of Data, and cells past the end of
@@ -554,7 +554,7 @@ namespace ZGuiLib
             }
             else if (Keys.Down == e.KeyCode)
             {
-                if (ckRow < row - 1)
+                if (ckRow < rowCount - 1)
                 {
                     ckRow++;
                 }
@@ -582,7 +582,7 @@ namespace ZGuiLib
         protected override void OnKeyPress(KeyPressEventArgs e)
         {
             base.OnKeyPress(e);
-            if (ckRow < 0 || ckCol < 0 || ckCol >= Column || ckRow >= row)
+            if (ckRow < 0 || ckCol < 0 || ckCol >= Column || ckRow >= rowCount)
             {
                 return;
             }
